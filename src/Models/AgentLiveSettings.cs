@@ -1,0 +1,14 @@
+namespace Ralratec.Sdk.Models;
+
+/// <summary>
+/// Record equality compares Modes by reference, not by the modes it lists.
+/// </summary>
+public sealed record AgentLiveSettings(
+    System.Collections.Generic.IReadOnlyList<string> Modes,
+    string DefaultMode,
+    string? AvatarId,
+    int? MaxMinutes,
+    string? Language,
+    LiveScoring Scoring)
+{
+}

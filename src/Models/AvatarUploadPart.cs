@@ -1,0 +1,10 @@
+namespace Ralratec.Sdk.Models;
+
+/// <summary>
+/// Acknowledgement of a single uploaded part.
+/// </summary>
+public sealed record AvatarUploadPart(
+    int PartNumber,
+    long Size,
+    int Received,
+    int PartCount);

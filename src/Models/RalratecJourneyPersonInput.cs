@@ -1,0 +1,15 @@
+namespace Ralratec.Sdk.Models
+{
+    /// <summary>
+    /// Phone is the only non-nullable member; every other field may be null.
+    /// </summary>
+    public sealed record RalratecJourneyPersonInput(
+        string Phone,
+        string? Name
+    )
+    {
+        public string? Email { get; init; }
+        public string? ConsentSource { get; init; }
+        public System.Collections.Generic.IReadOnlyDictionary<string, string>? Context { get; init; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ralratec.Sdk.Models;
+
+/// <summary>
+/// Record equality compares the DocumentIds list by reference, not by its ids.
+/// </summary>
+public sealed record SetAgentKnowledgeRequest(
+    System.Collections.Generic.IReadOnlyList<string> DocumentIds)
+{
+}

@@ -1,0 +1,9 @@
+using System.Text.Json.Serialization;
+
+namespace Ralratec.Sdk.Models
+{
+    /// <summary>
+    /// CanRequest and CanCall are stored flags, not derived from Status or the timestamps.
+    /// </summary>
+    public sealed record WhatsAppCallPermission(string Status, bool Permanent, System.DateTimeOffset? ExpiresAt, System.DateTimeOffset? NextRequestAt, bool CanRequest, bool CanCall, System.DateTimeOffset? CallLimitUntil);
+}

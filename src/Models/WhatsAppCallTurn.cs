@@ -1,0 +1,25 @@
+using System;
+namespace Ralratec.Sdk.Models {
+    public sealed record WhatsAppCallTurn
+    {
+        /// <summary>
+        /// At is nullable, so a turn may carry no time. Keep parameter order in step with
+        /// Deconstruct.
+        /// </summary>
+        public WhatsAppCallTurn(string Role, string Text, System.DateTimeOffset? At)
+        {
+            this.Role = Role;
+            this.Text = Text;
+            this.At = At;
+        }
+        public string Role { get; init; }
+        public string Text { get; init; }
+        public System.DateTimeOffset? At { get; init; }
+        public void Deconstruct(out string Role, out string Text, out System.DateTimeOffset? At)
+        {
+            Role = this.Role;
+            Text = this.Text;
+            At = this.At;
+        }
+    }
+}
