@@ -115,7 +115,7 @@ internal static class SseReader
             else if (line.Length == 0)
             {
                 // The done event ends the stream at its blank line, and its data is never yielded.
-                if (eventName == Models.StreamEvents.Done) yield break;
+                if (eventName == Models.RalratecStreamEvent.Done) yield break;
                 // A blank line with no buffered data dispatches nothing, so comment-only blocks
                 // produce no event.
                 if (data.Length != 0)

@@ -13,8 +13,8 @@ public sealed record WhatsAppMessage(
     string? Sender,
     string Status,
     WhatsAppMessageError? Error,
-    WhatsAppMessageTemplate? Template,
-    WhatsAppMessageMedia? Media,
+    WhatsAppTemplateMessage? Template,
+    WhatsAppMedia? Media,
     string? ClientRef,
     string? ReplyTo,
     DateTimeOffset At,
@@ -31,3 +31,6 @@ public sealed record WhatsAppMessage(
     /// </summary>
     public bool? Held { get; init; }
 }
+
+/// <summary>Why a message failed, as the platform reported it.</summary>
+public sealed record WhatsAppMessageError(string Code, string? Message);
