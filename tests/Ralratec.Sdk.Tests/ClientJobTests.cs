@@ -1,6 +1,9 @@
+using System.Text.Json;
+using Ralratec.Sdk.Models;
+
 namespace Ralratec.Sdk.Tests;
 
-/// <summary>Job 1: set up a client and check its wiring, against the stand-in.</summary>
+/// <summary>Jobs 1, 9, 10 and 16 against the stand-in: wiring, raw requests, failures and videos.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class ClientJobTests(StandInServer server)
 {
@@ -47,5 +50,49 @@ public sealed class ClientJobTests(StandInServer server)
         Assert.Equal((401, "UNAUTHORIZED"), (key.Status, key.Code));
         Assert.Equal((401, "INVALID_SIGNATURE"), (signature.Status, signature.Code));
         Assert.False(string.IsNullOrEmpty(key.CorrelationId));
+    }
+
+    [Fact]
+    public async Task Job9_send_a_raw_request()
+    {
+        using var response = await server.Client().SendAsync(new RalratecRequest(HttpMethod.Get, "/whoami") { SubOrgId = "sub-raw" });
+
+        using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal("sub-raw", body.RootElement.GetProperty("organizationId").GetString());
+        Assert.True(response.Headers.Contains("x-correlation-id"));
+        await Assert.ThrowsAsync<ArgumentNullException>(() => server.Client().SendAsync(null!));
+    }
+
+    [Fact]
+    public async Task Job10_failures_arrive_as_api_exceptions()
+    {
+        IRalratecClient client = server.Client();
+
+        var missing = await Assert.ThrowsAsync<RalratecApiException>(() => client.GetAgentAsync("agt_missing"));
+        var invalid = await Assert.ThrowsAsync<RalratecApiException>(() => client.CreateAgentAsync(new AgentSpecInput()));
+        var options = server.Options();
+        options.BaseUrl = "http://127.0.0.1:1/";
+        var unreachable = await Assert.ThrowsAsync<RalratecApiException>(() => RalratecClient.Create(options).WhoAmIAsync());
+
+        Assert.Equal((404, "NOT_FOUND", false), (missing.Status, missing.Code, missing.IsTransient));
+        Assert.False(string.IsNullOrEmpty(missing.CorrelationId));
+        Assert.Equal((400, "VALIDATION_ERROR"), (invalid.Status, invalid.Code));
+        Assert.Equal("name", invalid.GetExtra("issues")!.Value[0].GetProperty("field").GetString());
+        Assert.Equal((0, RalratecApiException.NetworkErrorCode, true), (unreachable.Status, unreachable.Code, unreachable.IsTransient));
+    }
+
+    [Fact]
+    public async Task Job16_register_a_video()
+    {
+        IRalratecClient client = server.Client();
+
+        var started = await client.Videos.CreateAsync(new RalratecVideoUpload("Demo", "demo.mp4", "video/mp4", 20L * 1024 * 1024) { Description = "A demo" });
+        var empty = await Assert.ThrowsAsync<RalratecApiException>(() => client.Videos.CreateAsync(new RalratecVideoUpload("Demo", "demo.mp4", "video/mp4", 0)));
+
+        Assert.Equal(("Demo", "A demo", "UPLOADING", 20L * 1024 * 1024), (started.Video.Title, started.Video.Description, started.Video.Status, started.Video.SourceBytes));
+        Assert.Equal(("multipart", 3), (started.Upload.Mode, started.Upload.Parts));
+        Assert.Equal(started.Upload.Parts, (int)Math.Ceiling(started.Video.SourceBytes / (double)started.Upload.PartSize));
+        Assert.Equal("bytes", empty.GetExtra("issues")!.Value[0].GetProperty("field").GetString());
+        await Assert.ThrowsAsync<ArgumentNullException>(() => client.Videos.CreateAsync(null!));
     }
 }
