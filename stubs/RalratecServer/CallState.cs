@@ -34,9 +34,9 @@ public sealed partial class Store
     public static bool IsE164(string? number) => number is not null && E164.IsMatch(number);
 
     /// <summary>The call, moved on to the state it has reached by now.</summary>
-    public PhoneCall CallOf(string id) => Calls.TryGetValue(id, out var call) ? call.Advance(this) : throw ApiError.NotFound("Call " + id);
+    public PhoneCall CallOf(string id) => Wire.Of(Calls, id, "Call").Advance(this);
 
-    public Journey JourneyOf(string id) => Journeys.TryGetValue(id, out var j) ? j : throw ApiError.NotFound("Journey " + id);
+    public Journey JourneyOf(string id) => Wire.Of(Journeys, id, "Journey");
 
     /// <summary>Keeps the call and dials it when it is due.</summary>
     public PhoneCall Place(PhoneCall call)

@@ -167,11 +167,9 @@ public static class MediaRoutes
         });
     }
 
-    private static Avatar AvatarOf(Store store, string id) =>
-        store.Avatars.TryGetValue(id, out var a) ? a : throw ApiError.NotFound("Avatar " + id);
+    private static Avatar AvatarOf(Store store, string id) => Wire.Of(store.Avatars, id, "Avatar");
 
-    private static AvatarUpload UploadOf(Store store, string id) =>
-        store.AvatarUploads.TryGetValue(id, out var u) ? u : throw ApiError.NotFound("Upload " + id);
+    private static AvatarUpload UploadOf(Store store, string id) => Wire.Of(store.AvatarUploads, id, "Upload");
 
     /// <summary>glb, zip or image, from the content type or else the file name.</summary>
     private static string TypeOf(string? contentType, string fileName) => contentType switch

@@ -28,7 +28,7 @@ public sealed partial class Store(IConfiguration config)
     /// <summary>A new id, unique for this run: the prefix, an underscore and a counter.</summary>
     public string NewId(string prefix) => prefix + "_" + (++_next).ToString("D5");
 
-    public Agent AgentOf(string id) => Agents.TryGetValue(id, out var a) ? a : throw ApiError.NotFound("Agent " + id);
+    public Agent AgentOf(string id) => Wire.Of(Agents, id, "Agent");
 
     /// <summary>The session, when it belongs to the end user named in the request.</summary>
     public Session SessionOf(string id, HttpRequest request) =>

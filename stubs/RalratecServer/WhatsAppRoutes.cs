@@ -111,10 +111,10 @@ public static class WhatsAppRoutes
             };
         });
 
-        group.MapGet("messages/{id}", (Store store, string id) => WhatsAppState.Of(store.WhatsApp.Messages, id, "Message").View());
+        group.MapGet("messages/{id}", (Store store, string id) => Wire.Of(store.WhatsApp.Messages, id, "Message").View());
 
         group.MapGet("messages/{id}/media", (Store store, string id) =>
-            WhatsAppState.Of(store.WhatsApp.Messages, id, "Message").Media is { } media
+            Wire.Of(store.WhatsApp.Messages, id, "Message").Media is { } media
                 ? Results.File(media.Content, media.Mime, media.Filename)
                 : throw ApiError.NotFound("Media of message " + id));
     }
@@ -128,7 +128,7 @@ public static class WhatsAppRoutes
                 .Select(t => t.View()),
         });
 
-        group.MapGet("templates/{id}", (Store store, string id) => WhatsAppState.Of(store.WhatsApp.Templates, id, "Template").View());
+        group.MapGet("templates/{id}", (Store store, string id) => Wire.Of(store.WhatsApp.Templates, id, "Template").View());
 
         group.MapPost("templates", async (Store store, HttpRequest request) =>
         {
@@ -141,7 +141,7 @@ public static class WhatsAppRoutes
         group.MapPatch("templates/{id}", async (Store store, string id, HttpRequest request) =>
         {
             var wa = store.WhatsApp;
-            var template = WhatsAppState.Of(wa.Templates, id, "Template");
+            var template = Wire.Of(wa.Templates, id, "Template");
             if (template.Status == "approved")
             {
                 throw ApiError.Conflict("Template " + id + " is approved and can no longer be edited.");
@@ -324,11 +324,11 @@ public static class WhatsAppRoutes
             return new { items = page.Select(r => r.View()), nextBefore = all.Count > page.Count ? page[^1].StartedAt : (DateTimeOffset?)null };
         });
 
-        group.MapGet("sequence-runs/{id}", (Store store, string id) => WhatsAppState.Of(store.WhatsApp.Runs, id, "Run").View());
+        group.MapGet("sequence-runs/{id}", (Store store, string id) => Wire.Of(store.WhatsApp.Runs, id, "Run").View());
 
         group.MapPost("sequence-runs/{id}/cancel", (Store store, string id) =>
         {
-            var run = WhatsAppState.Of(store.WhatsApp.Runs, id, "Run");
+            var run = Wire.Of(store.WhatsApp.Runs, id, "Run");
             if (run.Status != "running")
             {
                 throw ApiError.Conflict("Run " + id + " is already " + run.Status + ".");
@@ -517,16 +517,16 @@ public static class WhatsAppRoutes
                     && (conversationId is null || c.Conversation.Id == conversationId) && (endUserRef is null || c.EndUserRef == endUserRef))
                 .OrderByDescending(c => c.CreatedAt).Select(c => c.View()), limit, cursor));
 
-        group.MapGet("calls/{id}", (Store store, string id) => WhatsAppState.Of(store.WhatsApp.Calls, id, "Call").View());
+        group.MapGet("calls/{id}", (Store store, string id) => Wire.Of(store.WhatsApp.Calls, id, "Call").View());
 
         group.MapGet("calls/{id}/transcript", (Store store, string id) => new
         {
-            callId = id, turns = WhatsAppState.Of(store.WhatsApp.Calls, id, "Call").Turns.Select(t => new { role = t.Role, text = t.Text, at = t.At }),
+            callId = id, turns = Wire.Of(store.WhatsApp.Calls, id, "Call").Turns.Select(t => new { role = t.Role, text = t.Text, at = t.At }),
         });
 
         group.MapPost("calls/{id}/end", (Store store, string id) =>
         {
-            var call = WhatsAppState.Of(store.WhatsApp.Calls, id, "Call");
+            var call = Wire.Of(store.WhatsApp.Calls, id, "Call");
             if (call.EndedAt is not null)
             {
                 throw ApiError.Conflict("Call " + id + " has already ended.");
@@ -626,9 +626,9 @@ public static class WhatsAppRoutes
         template.UpdatedAt = wa.Now();
     }
 
-    private static WaSequence SequenceOf(Store store, string id) => WhatsAppState.Of(store.WhatsApp.Sequences, id, "Sequence");
+    private static WaSequence SequenceOf(Store store, string id) => Wire.Of(store.WhatsApp.Sequences, id, "Sequence");
 
-    private static WaConversation ConversationOf(Store store, string id) => WhatsAppState.Of(store.WhatsApp.Conversations, id, "Conversation");
+    private static WaConversation ConversationOf(Store store, string id) => Wire.Of(store.WhatsApp.Conversations, id, "Conversation");
 
     /// <summary>The form of a multipart upload and its non-empty <c>file</c> part.</summary>
     private static async Task<(IFormCollection Form, IFormFile File)> FormFileAsync(HttpRequest request)

@@ -68,11 +68,7 @@ public sealed class WhatsAppState
         return _last = now > _last ? now : _last.AddMilliseconds(1);
     }
 
-    public WaNumber NumberOf(string? id) =>
-        id is not null && Numbers.TryGetValue(id, out var n) ? n : throw ApiError.NotFound("Number " + id);
-
-    public static T Of<T>(Dictionary<string, T> all, string id, string what) =>
-        all.TryGetValue(id, out var found) ? found : throw ApiError.NotFound(what + " " + id);
+    public WaNumber NumberOf(string? id) => Wire.Of(Numbers, id, "Number");
 
     /// <summary>The person a body names: exactly one of <c>to</c> and <c>userId</c>.</summary>
     public static (string? To, string? UserId) Person(JsonNode body, Issues issues)

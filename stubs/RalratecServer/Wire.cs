@@ -81,6 +81,10 @@ public sealed class Issues
 /// <summary>Small helpers every route file shares.</summary>
 public static class Wire
 {
+    /// <summary>The record stored under <paramref name="id"/>, else 404 NOT_FOUND naming <paramref name="what"/>.</summary>
+    public static T Of<T>(Dictionary<string, T> all, string? id, string what) =>
+        id is not null && all.TryGetValue(id, out var found) ? found : throw ApiError.NotFound(what + " " + id);
+
     /// <summary>One page of <paramref name="all"/>; the cursor is the offset of the next page, null after the last.</summary>
     public static (List<T> Items, string? NextCursor) Page<T>(IEnumerable<T> all, int? limit, string? cursor, int defaultLimit = 50)
     {
