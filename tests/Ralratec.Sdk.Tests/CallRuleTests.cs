@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using Ralratec.Sdk.Models;
 
@@ -8,29 +6,17 @@ namespace Ralratec.Sdk.Tests;
 /// <summary>The rules jobs 13–15 rest on: argument checks, the requests the calls send, and reading results.</summary>
 public sealed class CallRuleTests
 {
-    /// <summary>Answers every request with one status and body, and keeps what was sent.</summary>
-    private sealed class Recorder(int status = 200, string body = "{}") : HttpMessageHandler
-    {
-        public List<(HttpRequestMessage Request, string? Body)> Seen { get; } = new();
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Seen.Add((request, request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken)));
-            return new((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-        }
-    }
-
     private const string AddResult = """{"added":1,"skipped":0,"results":[]}""";
 
     private static readonly RalratecJourneyPersonInput Person = new("+15550000000", "Ada");
 
-    private static RalratecCalls Calls(Recorder recorder) =>
+    private static RalratecCalls Calls(Answering recorder) =>
         ((IRalratecClient)RalratecClient.Create(new RalratecOptions { ApiKey = "key", BaseUrl = "http://ralratec.test/" }, recorder)).Calls;
 
     [Fact]
     public void CreateAsync_checks_its_arguments_at_the_call_site()
     {
-        var recorder = new Recorder();
+        var recorder = new Answering(200);
         var calls = Calls(recorder);
         var consent = new RalratecCallConsent("basis", DateTimeOffset.UtcNow, "source");
 
@@ -53,7 +39,7 @@ public sealed class CallRuleTests
     [Fact]
     public async Task OptOutAsync_reports_a_blank_number_as_a_faulted_task()
     {
-        var recorder = new Recorder();
+        var recorder = new Answering(200);
 
         var task = Calls(recorder).OptOutAsync(" ");
 
@@ -65,7 +51,7 @@ public sealed class CallRuleTests
     [Fact]
     public async Task AddToJourneyAsync_takes_1_to_1000_people_before_it_checks_the_journey_id()
     {
-        var recorder = new Recorder(body: AddResult);
+        var recorder = new Answering(200, AddResult);
         var calls = Calls(recorder);
 
         foreach (var people in new[] { null!, Array.Empty<RalratecJourneyPersonInput>(), Enumerable.Repeat(Person, 1001).ToArray() })
@@ -75,21 +61,21 @@ public sealed class CallRuleTests
 
         await calls.AddToJourneyAsync("jrn", Enumerable.Repeat(Person, 1000).ToArray());
 
-        using var sent = JsonDocument.Parse(Assert.Single(recorder.Seen).Body!);
+        using var sent = JsonDocument.Parse(Assert.Single(recorder.Bodies)!);
         Assert.Equal(1000, sent.RootElement.GetProperty("people").GetArrayLength());
     }
 
     [Fact]
     public async Task AddToJourneyAsync_sends_scheduledAt_in_UTC_only_when_given()
     {
-        var recorder = new Recorder(body: AddResult);
+        var recorder = new Answering(200, AddResult);
         var calls = Calls(recorder);
 
         await calls.AddToJourneyAsync("jrn", new[] { Person });
         await calls.AddToJourneyAsync("jrn", new[] { Person }, new DateTimeOffset(2030, 1, 2, 5, 4, 5, TimeSpan.FromHours(2)));
 
-        using var without = JsonDocument.Parse(recorder.Seen[0].Body!);
-        using var with = JsonDocument.Parse(recorder.Seen[1].Body!);
+        using var without = JsonDocument.Parse(recorder.Bodies[0]!);
+        using var with = JsonDocument.Parse(recorder.Bodies[1]!);
         Assert.False(without.RootElement.TryGetProperty("scheduledAt", out _));
         Assert.Equal(("+15550000000", "Ada"), (without.RootElement.GetProperty("people")[0].GetProperty("phone").GetString(),
             without.RootElement.GetProperty("people")[0].GetProperty("name").GetString()));
@@ -99,21 +85,21 @@ public sealed class CallRuleTests
     [Fact]
     public async Task ListAsync_leaves_out_only_null_filters()
     {
-        var recorder = new Recorder(body: """{"items":[],"nextCursor":null}""");
+        var recorder = new Answering(200, """{"items":[],"nextCursor":null}""");
         var calls = Calls(recorder);
 
         await calls.ListAsync();
         await calls.ListAsync(status: "", endUserRef: "u 1", agentId: "agt", to: "+15550000000", limit: 5, cursor: "c/2");
 
-        Assert.Equal("/api/sdk/v1/calls", recorder.Seen[0].Request.RequestUri!.PathAndQuery);
+        Assert.Equal("/api/sdk/v1/calls", recorder.Seen[0].RequestUri!.PathAndQuery);
         Assert.Equal("/api/sdk/v1/calls?status=&endUserRef=u%201&agentId=agt&to=%2B15550000000&limit=5&cursor=c%2F2",
-            recorder.Seen[1].Request.RequestUri!.PathAndQuery);
+            recorder.Seen[1].RequestUri!.PathAndQuery);
     }
 
     [Fact]
     public async Task CopyRecordingToAsync_writes_nothing_when_the_server_refuses()
     {
-        var calls = Calls(new Recorder(404, """{"code":"NOT_FOUND","error":"No recording."}"""));
+        var calls = Calls(new Answering(404, """{"code":"NOT_FOUND","error":"No recording."}"""));
         var destination = new MemoryStream();
         destination.Write([7, 7]);
 

@@ -9,27 +9,8 @@ namespace Ralratec.Sdk.Tests;
 /// <summary>The client's pipeline against a handler that answers as the server would.</summary>
 public sealed class PipelineTests
 {
-    private sealed class Answering(Func<HttpRequestMessage, int, CancellationToken, Task<HttpResponseMessage>> answer) : HttpMessageHandler
-    {
-        public Answering(Func<HttpRequestMessage, int, Task<HttpResponseMessage>> answer)
-            : this((request, n, _) => answer(request, n))
-        {
-        }
-
-        public List<HttpRequestMessage> Seen { get; } = new();
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Seen.Add(request);
-            return answer(request, Seen.Count, cancellationToken);
-        }
-    }
-
     private static RalratecOptions Options(string? secret = null) =>
         new() { ApiKey = "key", BaseUrl = "http://ralratec.test/", SigningSecret = secret };
-
-    private static HttpResponseMessage Status(int status, string body = "{}") =>
-        new((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
     private const string WhoAmIBody =
         """{"organizationId":"org","keyOrganizationId":"org","environment":"test","scopes":[],"serverTime":"2026-01-01T00:00:00Z"}""";
@@ -51,7 +32,7 @@ public sealed class PipelineTests
     [Fact]
     public async Task Requests_carry_key_signature_sub_org_and_correlation()
     {
-        var server = new Answering((_, _) => Task.FromResult(Status(200, WhoAmIBody)));
+        var server = new Answering((_, _) => Task.FromResult(Answering.Json(200, WhoAmIBody)));
         var client = RalratecClient.Create(Options("s3cret"), server);
         using var activity = new Activity("test").SetIdFormat(ActivityIdFormat.W3C).Start();
 
@@ -74,7 +55,7 @@ public sealed class PipelineTests
     [Fact]
     public async Task Unsigned_without_a_secret()
     {
-        var server = new Answering((_, _) => Task.FromResult(Status(200, WhoAmIBody)));
+        var server = new Answering((_, _) => Task.FromResult(Answering.Json(200, WhoAmIBody)));
 
         await RalratecClient.Create(Options(), server).WhoAmIAsync();
 
@@ -84,7 +65,7 @@ public sealed class PipelineTests
     [Fact]
     public async Task Safe_requests_are_resent_after_a_503_and_others_are_not()
     {
-        var server = new Answering((_, n) => Task.FromResult(n % 2 == 1 ? Status(503) : Status(200, "{}")));
+        var server = new Answering((_, n) => Task.FromResult(n % 2 == 1 ? Answering.Json(503) : Answering.Json(200, "{}")));
         IRalratecClient client = RalratecClient.Create(Options("s"), server);
 
         using (var get = await client.SendAsync(new RalratecRequest(HttpMethod.Get, "ping")))
@@ -111,7 +92,7 @@ public sealed class PipelineTests
     {
         var server = new Answering((_, _) =>
         {
-            var busy = Status(429, """{"code":"RATE_LIMITED","error":"slow down"}""");
+            var busy = Answering.Json(429, """{"code":"RATE_LIMITED","error":"slow down"}""");
             busy.Headers.RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.FromSeconds(1));
             return Task.FromResult(busy);
         });
@@ -140,7 +121,7 @@ public sealed class PipelineTests
     [Fact]
     public async Task The_total_timeout_ends_the_retries_as_timeout()
     {
-        var server = new Answering(async (_, _, ct) => { await Task.Delay(TimeSpan.FromSeconds(10), ct); return Status(200); });
+        var server = new Answering(async (_, _, ct) => { await Task.Delay(TimeSpan.FromSeconds(10), ct); return Answering.Json(200); });
         var options = Options();
         options.Timeout = TimeSpan.FromMilliseconds(300);
         options.TotalTimeout = TimeSpan.FromMilliseconds(500);
@@ -158,7 +139,7 @@ public sealed class PipelineTests
     public async Task The_callers_cancellation_is_not_retried_or_mapped()
     {
         using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
-        var server = new Answering(async (_, _) => { await Task.Delay(TimeSpan.FromSeconds(10), cancel.Token); return Status(200); });
+        var server = new Answering(async (_, _) => { await Task.Delay(TimeSpan.FromSeconds(10), cancel.Token); return Answering.Json(200); });
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => RalratecClient.Create(Options(), server).WhoAmIAsync(cancel.Token));
 
@@ -170,7 +151,7 @@ public sealed class PipelineTests
     {
         var server = new Answering((_, _) =>
         {
-            var conflict = Status(409, """{"code":"CONFLICT","error":"Session ended.","retryAfter":2.5,"issues":[{"field":"x"}]}""");
+            var conflict = Answering.Json(409, """{"code":"CONFLICT","error":"Session ended.","retryAfter":2.5,"issues":[{"field":"x"}]}""");
             conflict.Headers.Add("x-correlation-id", "corr-1");
             return Task.FromResult(conflict);
         });

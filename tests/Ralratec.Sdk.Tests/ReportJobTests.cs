@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 using System.Text.Json;
 using Ralratec.Sdk.Models;
@@ -94,10 +93,10 @@ public sealed class ReportJobTests : IAsyncLifetime
             """{"items":[{"n":3}],"nextOffset":5}""", """{"items":[{"n":4}],"nextOffset":null}""",
         });
         var options = _server.Options();
-        var client = RalratecClient.Create(options, new Answering(request =>
+        var client = RalratecClient.Create(options, new Answering((request, _) =>
         {
             asked.Add(request.RequestUri!.Query);
-            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(pages.Dequeue()) };
+            return Task.FromResult(Answering.Json(200, pages.Dequeue()));
         }));
         var query = new ReportQuery { Mode = "chat", Limit = 99, Offset = 7, Cursor = "x" };
 
@@ -110,11 +109,5 @@ public sealed class ReportJobTests : IAsyncLifetime
             "?mode=chat&limit=10", "?mode=chat&limit=10&cursor=c2", "?mode=chat&limit=10&offset=0", "?mode=chat&limit=10&offset=5",
         }, asked);
         Assert.Equal(7, query.Offset);
-    }
-
-    private sealed class Answering(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(answer(request));
     }
 }
