@@ -407,7 +407,7 @@ public static class WhatsAppRoutes
             issues.ThrowIfAny();
             foreach (var message in store.WhatsApp.Conversations.Values.Where(c => c.Is(to, userId)).SelectMany(c => c.Messages))
             {
-                message.Text = null;
+                message.Erase();
             }
 
             return Results.NoContent();

@@ -154,14 +154,17 @@ public sealed class WaMessage
     public string ConversationId { get; set; } = "";
     public required string Type { get; init; }
     public string? Text { get; set; }
-    public JsonNode? Template { get; init; }
-    public WaMedia? Media { get; init; }
-    public string? ClientRef { get; init; }
+    public JsonNode? Template { get; set; }
+    public WaMedia? Media { get; set; }
+    public string? ClientRef { get; set; }
     public int? TtlSeconds { get; init; }
     public DateTimeOffset At { get; set; }
 
     public string Preview => Text ?? "[" + Type + "]";
     public DateTimeOffset? ExpiresAt => TtlSeconds is { } ttl ? At.AddSeconds(ttl) : null;
+
+    /// <summary>Drops what the person was sent (text or caption, template values, media, client ref); id, type, time and status stay.</summary>
+    public void Erase() => (Text, Template, Media, ClientRef) = (null, null, null, null);
 
     public object View() => new
     {

@@ -246,6 +246,9 @@ public sealed class WhatsAppJobTests(StandInServer server)
     {
         var person = Someone();
         var sent = await WhatsApp.SendTextAsync(Number, person, "Your code is 1234");
+        var template = await WhatsApp.SendTemplateAsync(Number, person, WhatsAppTemplateMessage.WithBody("welcome", "en", "Ada"), new WhatsAppSendOptions { ClientRef = "case-9" });
+        var passport = await WhatsApp.UploadMediaAsync(new MemoryStream(Encoding.UTF8.GetBytes("passport data")), "passport.txt", "text/plain");
+        var document = await WhatsApp.SendMediaAsync(Number, person, passport.MediaId, "My passport");
         var kept = await WhatsApp.SendTextAsync(Number, Someone(), "Someone else's text");
 
         await WhatsApp.SetOptedInAsync(person, new WhatsAppOptIn(DateTimeOffset.UtcNow, "signup-form"));
@@ -253,7 +256,12 @@ public sealed class WhatsAppJobTests(StandInServer server)
         await WhatsApp.EraseRecipientAsync(person);
 
         var erased = await WhatsApp.GetMessageAsync(sent.Id);
+        var erasedTemplate = await WhatsApp.GetMessageAsync(template.Id);
+        var erasedDocument = await WhatsApp.GetMessageAsync(document.Id);
         Assert.Equal((sent.ConversationId, null), (erased.ConversationId, erased.Text));
+        Assert.Equal(("template", null, null), (erasedTemplate.Type, erasedTemplate.Template, erasedTemplate.ClientRef));
+        Assert.Equal(("media", null, null), (erasedDocument.Type, erasedDocument.Text, erasedDocument.Media));
+        Assert.Equal(404, (await Assert.ThrowsAsync<RalratecApiException>(() => WhatsApp.DownloadMediaAsync(document.Id))).Status);
         Assert.Equal("Someone else's text", (await WhatsApp.GetMessageAsync(kept.Id)).Text);
         var nobody = await Assert.ThrowsAsync<RalratecApiException>(() => WhatsApp.SetOptedOutAsync(new WhatsAppRecipient()));
         Assert.Equal((400, "VALIDATION_ERROR"), (nobody.Status, nobody.Code));
