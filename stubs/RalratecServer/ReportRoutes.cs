@@ -69,7 +69,7 @@ public static class ReportRoutes
     {
         var q = request.Query;
         var from = Wire.When(q["from"]);
-        var to = Wire.When(q["to"]);
+        var to = Wire.Until(q["to"]);
         string? mode = q["mode"], search = q["q"], tests = q["tests"];
         return store.Sessions.Values
             .Where(s => (from is null || s.StartedAt >= from) && (to is null || s.StartedAt <= to))

@@ -440,7 +440,7 @@ public static class WhatsAppRoutes
 
         group.MapGet("charges", (Store store, string? from, string? to, int? limit, string? cursor, string? format) =>
         {
-            var (first, last) = (Wire.When(from), Wire.When(to));
+            var (first, last) = (Wire.When(from), Wire.Until(to));
             var rows = store.WhatsApp.Charges.Where(c => (first is null || c.At >= first) && (last is null || c.At <= last)).OrderByDescending(c => c.At);
             return format == "csv"
                 ? Wire.Csv("whatsapp-charges.csv", new[] { "id", "occurredAt", "numberId", "messageId", "category", "feeMicro", "chargedMicro", "currency" },

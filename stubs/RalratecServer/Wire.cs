@@ -133,6 +133,13 @@ public static class Wire
     public static DateTimeOffset? When(string? value) =>
         DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at) ? at : null;
 
+    /// <summary>
+    /// The last instant a <c>to</c> query value covers. The client sends whole seconds and drops the
+    /// fraction, so a <c>to</c> of whole seconds covers all of that second; a finer one is exact.
+    /// </summary>
+    public static DateTimeOffset? Until(string? value) =>
+        When(value) is { } at && at.Ticks % TimeSpan.TicksPerSecond == 0 ? at.AddSeconds(1).AddTicks(-1) : When(value);
+
     /// <summary>A text/csv answer: a header row, then one row per item, each cell quoted when it must be.</summary>
     public static IResult Csv(string fileName, IEnumerable<string> header, IEnumerable<IEnumerable<object?>> rows)
     {

@@ -9,13 +9,14 @@ public sealed class ReportJobTests : IAsyncLifetime
 {
     private StandInServer _server = null!;
     private IRalratecClient _client = null!;
+    private AgentSpec _agent = null!;
     private readonly List<string> _sessions = new();
 
     public async Task InitializeAsync()
     {
         _server = await StandInServer.StartAsync();
         _client = _server.Client();
-        var agent = await _client.CreateAgentAsync(new AgentSpecInput
+        var agent = _agent = await _client.CreateAgentAsync(new AgentSpecInput
         {
             Name = "Tutor",
             Experience = new AgentExperience(new[] { "chat", "voice" }),
@@ -65,6 +66,8 @@ public sealed class ReportJobTests : IAsyncLifetime
         var learnersCsv = await _client.ExportReportLearnersCsvAsync();
         using var amy = await _client.GetLearnerReportAsync("amy");
         var amyPdf = await _client.DownloadLearnerReportPdfAsync("amy");
+        var startedNow = await _client.StartSessionAsync(new StartSessionRequest(_agent.Id, "chat", new EndUser("cal")));
+        using var upToNow = await _client.ListReportSessionsAsync(new ReportQuery { To = DateTimeOffset.UtcNow });
 
         Assert.Equal(first, own.RootElement.GetProperty("session").GetProperty("sessionId").GetString());
         Assert.Equal("complete", report.RootElement.GetProperty("scorecard").GetProperty("status").GetString());
@@ -79,6 +82,7 @@ public sealed class ReportJobTests : IAsyncLifetime
         Assert.Equal(new[] { ("amy", 2), ("bob", 1) }, allLearners.Select(l => (l.GetProperty("ref").GetString(), l.GetProperty("sessions").GetInt32())));
         Assert.Contains("amy,,2,", Encoding.UTF8.GetString(learnersCsv.Content));
         Assert.Equal(2, amy.RootElement.GetProperty("sessions").GetArrayLength());
+        Assert.Equal(startedNow.SessionId, upToNow.RootElement.GetProperty("items")[3].GetProperty("sessionId").GetString());
         Assert.Equal(404, (await Assert.ThrowsAsync<RalratecApiException>(() => _client.GetSessionReportAsync(first, "bob"))).Status);
         await Assert.ThrowsAsync<ArgumentException>(() => _client.GetReportSessionAsync(""));
     }

@@ -283,6 +283,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
             };
             var now = DateTimeOffset.UtcNow;
 
+            var upToNow = await whatsApp.ListChargesAsync(now.AddSeconds(-1), now);
             var balance = await whatsApp.GetBalanceAsync();
             var usage = await whatsApp.GetUsageAsync(now.AddDays(-1), now.AddDays(1));
             var page = await whatsApp.ListChargesAsync(limit: 2);
@@ -295,6 +296,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
             Assert.Equal(new[] { ("MARKETING", 1, 2500L), ("SERVICE", 2, 5000L) }, usage.OrderBy(l => l.Category).Select(l => (l.Category, l.Messages, l.ChargedMicro)));
             Assert.Equal(all[0].OccurredAt.UtcDateTime.ToString("yyyy-MM-dd"), usage[0].Day);
             Assert.Equal(sent.Reverse().Select(s => s.Id), all.Select(c => c.MessageId));
+            Assert.Equal(sent[2].Id, upToNow.Items[0].MessageId);
             Assert.Equal((2, "2"), (page.Items.Count, page.NextCursor));
             var lines = Encoding.UTF8.GetString(csv.Content).Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(("text/csv", 4, all[2].Id), (csv.ContentType, lines.Length, lines[3].Split(',')[0]));
