@@ -104,32 +104,45 @@ public static class ReportRoutes
 
     /// <summary>
     /// Sessions and minutes per mode between from and to, cut into a row per day, agent, mode or
-    /// sub-organization, priced at the stand-in's per-minute rates.
+    /// sub-organization, priced at the stand-in's per-minute rates, with the phone calls that ended
+    /// in the window (in the rows only when cut by day or agent).
     /// </summary>
     private static object Usage(Store store, string? from, string? to, string groupBy)
     {
         var start = DateOnly.TryParse(from, CultureInfo.InvariantCulture, out var f) ? f : DateOnly.MinValue;
         var end = DateOnly.TryParse(to, CultureInfo.InvariantCulture, out var t) ? t : DateOnly.MaxValue;
-        var sessions = store.Sessions.Values.Where(s => DateOnly.FromDateTime(s.StartedAt.UtcDateTime) is var day && day >= start && day <= end).ToList();
+        static string Day(DateTimeOffset at) => at.UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        bool Inside(DateTimeOffset at) => DateOnly.FromDateTime(at.UtcDateTime) is var day && day >= start && day <= end;
+        var sessions = store.Sessions.Values.Where(s => Inside(s.StartedAt)).ToList();
+        var calls = store.Calls.Values.Where(c => c.DurationSeconds is not null && Inside(c.FinishedAt!.Value)).ToList();
         static Dictionary<string, double> ByMode(IEnumerable<Session> list) =>
             list.GroupBy(s => s.Mode).ToDictionary(g => g.Key, g => Math.Round(g.Sum(s => s.DurationSeconds) / 60, 4));
+        static object? PhoneCalls(List<PhoneCall> list) => list.Count == 0 ? null : new
+        {
+            calls = list.LongCount(), minutes = Math.Round(list.Sum(c => c.DurationSeconds!.Value) / 60.0, 4), withResults = list.LongCount(c => c.Results is not null),
+        };
 
-        var rows = sessions.GroupBy(s => groupBy switch
+        var bySession = sessions.ToLookup(s => groupBy switch
         {
             "agent" => s.Agent.Id,
             "mode" => s.Mode,
             "subOrg" => s.SubOrg ?? store.OrganizationId,
-            _ => s.StartedAt.UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-        }).OrderBy(g => g.Key).Select(g => new
-        {
-            key = g.Key,
-            mode = g.Select(s => s.Mode).Distinct().Count() == 1 ? g.First().Mode : "mixed",
-            sessions = g.LongCount(),
-            minutes = Math.Round(g.Sum(s => s.DurationSeconds) / 60, 4),
-            name = groupBy == "agent" ? g.First().Agent.Name : null,
-            subOrg = groupBy == "subOrg" ? g.Key != store.OrganizationId : (bool?)null,
-            byMode = ByMode(g),
-        }).ToList();
+            _ => Day(s.StartedAt),
+        });
+        var byCall = calls.ToLookup(c => groupBy switch { "agent" => c.AgentId, "mode" or "subOrg" => null, _ => Day(c.FinishedAt!.Value) });
+        var rows = (from key in bySession.Select(g => g.Key).Union(byCall.Select(g => g.Key).OfType<string>()).Order()
+                    let g = bySession[key].ToList()
+                    select new
+                    {
+                        key,
+                        mode = g.Select(s => s.Mode).Distinct().Count() == 1 ? g[0].Mode : "mixed",
+                        sessions = g.LongCount(),
+                        minutes = Math.Round(g.Sum(s => s.DurationSeconds) / 60, 4),
+                        name = groupBy == "agent" ? g.FirstOrDefault()?.Agent.Name ?? store.Agents.GetValueOrDefault(key)?.Name : null,
+                        subOrg = groupBy == "subOrg" ? key != store.OrganizationId : (bool?)null,
+                        byMode = ByMode(g),
+                        phoneCalls = PhoneCalls(byCall[key].ToList()),
+                    }).ToList();
         var byMode = ByMode(sessions);
         var priced = byMode.ToDictionary(m => m.Key, m =>
         {
@@ -139,7 +152,7 @@ public static class ReportRoutes
         return new
         {
             from = from ?? "", to = to ?? "", groupBy, rows,
-            totals = new { sessions = sessions.LongCount(), minutes = Math.Round(sessions.Sum(s => s.DurationSeconds) / 60, 4), byMode },
+            totals = new { sessions = sessions.LongCount(), minutes = Math.Round(sessions.Sum(s => s.DurationSeconds) / 60, 4), byMode, phoneCalls = PhoneCalls(calls) },
             estimate = new { currency = "USD", byMode = priced, total = priced.Values.Sum(p => p.amount) },
         };
     }

@@ -36,7 +36,10 @@ public sealed class ReportJobTests : IAsyncLifetime
     public async Task Job8_read_the_usage_report()
     {
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        var call = await _client.Calls.CreateAsync(new RalratecCallRequest(_agent.Id, "+15553000001", new RalratecCallConsent("existing_customer", DateTimeOffset.UtcNow, "crm")));
+        var ended = await _client.Calls.EndAsync(call.Id);
 
+        var byDay = await _client.GetUsageAsync(new UsageQuery(today, today));
         var byMode = await _client.GetUsageAsync(new UsageQuery(today, today, "mode"));
         var lastYear = await _client.GetUsageAsync(new UsageQuery(today.AddYears(-1), today.AddYears(-1)));
 
@@ -47,6 +50,10 @@ public sealed class ReportJobTests : IAsyncLifetime
         Assert.Equal(byMode.Totals.MinutesFor("voice"), byMode.Estimate!.For("voice")!.Minutes);
         Assert.Null(byMode.Estimate.For("video"));
         Assert.Equal(0, lastYear.Totals.Sessions);
+        var oneCall = new UsagePhoneCalls(1, Math.Round(ended.DurationSeconds!.Value / 60.0, 4), 1);
+        Assert.Equal((oneCall, oneCall), (byDay.Totals.PhoneCalls, Assert.Single(byDay.Rows).PhoneCalls));
+        Assert.Equal((oneCall, null), (byMode.Totals.PhoneCalls, byMode.Rows[0].PhoneCalls));
+        Assert.Null(lastYear.Totals.PhoneCalls);
     }
 
     [Fact]
