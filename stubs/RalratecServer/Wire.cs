@@ -138,7 +138,7 @@ public static class Wire
     /// fraction, so a <c>to</c> of whole seconds covers all of that second; a finer one is exact.
     /// </summary>
     public static DateTimeOffset? Until(string? value) =>
-        When(value) is { } at && at.Ticks % TimeSpan.TicksPerSecond == 0 ? at.AddSeconds(1).AddTicks(-1) : When(value);
+        When(value) is not { } at ? null : at.Ticks % TimeSpan.TicksPerSecond == 0 ? at.AddSeconds(1).AddTicks(-1) : at;
 
     /// <summary>A text/csv answer: a header row, then one row per item, each cell quoted when it must be.</summary>
     public static IResult Csv(string fileName, IEnumerable<string> header, IEnumerable<IEnumerable<object?>> rows)
