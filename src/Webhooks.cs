@@ -71,6 +71,8 @@ public static class RalratecWebhooks
             || timestampPart == null
             || !long.TryParse(timestampPart, System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture, out var ts)
+            // A timestamp past the last representable date is a bad header, not a crash.
+            || ts > DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()
         )
         {
             return false;

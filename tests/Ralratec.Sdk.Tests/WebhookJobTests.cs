@@ -80,6 +80,7 @@ public sealed class WebhookJobTests
         Assert.True(RalratecWebhooks.Verify(Secret, "v1=00," + signed, body, now: now));
         Assert.False(RalratecWebhooks.Verify(Secret, t, body, now: now));
         Assert.False(RalratecWebhooks.Verify(Secret, "t=-5," + v1, body, now: now));
+        Assert.False(RalratecWebhooks.Verify(Secret, "t=999999999999999999," + v1, body, now: now));
         Assert.False(RalratecWebhooks.Verify(Secret, "", body, now: now));
         Assert.Throws<ArgumentException>(() => RalratecWebhooks.Verify("", signed, body));
     }
