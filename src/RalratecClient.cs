@@ -551,14 +551,14 @@ public sealed class RalratecClient : IRalratecClient
             message.Dispose();
             throw new RalratecApiException(
                 0,
-                "TIMEOUT",
+                RalratecApiException.TimeoutCode,
                 ex.Message.StartsWith("Ralratec", StringComparison.Ordinal) ? ex.Message : "Ralratec did not respond in time.",
                 inner: ex);
         }
         catch (HttpRequestException ex)
         {
             message.Dispose();
-            throw new RalratecApiException(0, "NETWORK_ERROR", "Ralratec could not be reached: " + ex.Message, inner: ex);
+            throw new RalratecApiException(0, RalratecApiException.NetworkErrorCode, "Ralratec could not be reached: " + ex.Message, inner: ex);
         }
     }
 
@@ -652,7 +652,7 @@ public sealed class RalratecClient : IRalratecClient
         {
             // Only the body-read deadline lands here. A cancel by the caller propagates as
             // OperationCanceledException.
-            throw new RalratecApiException(0, "TIMEOUT", "Timed out reading the Ralratec response.", inner: ex);
+            throw new RalratecApiException(0, RalratecApiException.TimeoutCode, "Timed out reading the Ralratec response.", inner: ex);
         }
         catch (JsonException ex)
         {

@@ -494,7 +494,7 @@ public sealed partial class RalratecWhatsApp
         string templateId, WhatsAppTemplateInput content, CancellationToken cancellationToken = default) =>
         TypedAsync<WhatsAppTemplate>(
             new RalratecRequest(
-                new HttpMethod("PATCH"),
+                HttpMethod.Patch,
                 "whatsapp/templates/" + Esc(templateId, nameof(templateId)))
             {
                 Content = Json((content ?? throw new ArgumentNullException(nameof(content))).ToBody(true))
@@ -624,7 +624,7 @@ public sealed partial class RalratecWhatsApp
         // null and is sent.
         var body = new Dictionary<string, object?> { ["name"] = name, ["description"] = description, ["draft"] = draft?.ToBody() };
         foreach (string key in body.Where(kv => kv.Value is null).Select(kv => kv.Key).ToList()) body.Remove(key);
-        return TypedAsync<WhatsAppSequence>(new RalratecRequest(new HttpMethod("PATCH"),
+        return TypedAsync<WhatsAppSequence>(new RalratecRequest(HttpMethod.Patch,
             "whatsapp/sequences/" + Esc(sequenceId, nameof(sequenceId))) { Content = Json(body) }, cancellationToken);
     }
 
