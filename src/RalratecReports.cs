@@ -121,7 +121,7 @@ public static class RalratecReports
             // the number does not fit in an int.
             cursor = root.TryGetProperty("nextOffset", out var n) && n.ValueKind == JsonValueKind.Number
                 ? n.GetInt32()
-                : (int?)null;
+                : null;
         } while (cursor.HasValue);
     }
 

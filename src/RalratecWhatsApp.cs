@@ -42,7 +42,7 @@ public sealed partial class RalratecWhatsApp
         public void PauseFor(TimeSpan wait)
         {
             long target = DateTime.UtcNow.Ticks + wait.Ticks;
-            long observed, seen;
+            long seen;
             // Compare-and-swap retry. If another worker changes the deadline between the read and
             // the exchange, the exchange returns a different value and the loop reads again. The
             // loop ends once the stored deadline is at least the target, so a later deadline set
@@ -50,9 +50,8 @@ public sealed partial class RalratecWhatsApp
             do
             {
                 seen = Interlocked.Read(ref _untilTicks);
-                observed = seen;
             } while (seen < target &&
-                     Interlocked.CompareExchange(ref _untilTicks, target, observed) != observed);
+                     Interlocked.CompareExchange(ref _untilTicks, target, seen) != seen);
         }
     }
 
@@ -1165,7 +1164,7 @@ public sealed partial class RalratecWhatsApp
                 // The first value that is kept gets '?', every later one '&', whatever position
                 // the skipped parts had.
                 builder.Append(builder.Length == 0 ? '?' : '&').Append(name).Append('=')
-                    .Append(Uri.EscapeDataString(value!));
+                    .Append(Uri.EscapeDataString(value));
             }
         }
 

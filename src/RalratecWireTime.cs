@@ -10,9 +10,9 @@ internal static class RalratecWireTime
     /// Always three fractional digits, so sub-millisecond ticks are dropped: 12:00:00.1234567 is
     /// written as 12:00:00.123Z.
     /// </summary>
-    internal const String Format = "yyyy-MM-dd'T'HH:mm:ss.fff'Z'";
+    internal const string Format = "yyyy-MM-dd'T'HH:mm:ss.fff'Z'";
 
-    internal static String ToWire(DateTimeOffset value)
+    internal static string ToWire(DateTimeOffset value)
     {
         // Converting to UTC first keeps the literal 'Z' true; otherwise a +02:00 value would print
         // its local clock time marked as UTC.

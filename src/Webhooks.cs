@@ -89,10 +89,9 @@ public static class RalratecWebhooks
 
         using var hmac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(secret));
         var mac = Convert.ToHexString(
-            hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes($"{timestampPart}.{rawBody}")));
-        var macLower = mac.ToLowerInvariant();
+            hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes($"{timestampPart}.{rawBody}"))).ToLowerInvariant();
 
-        var expectedBytes = System.Text.Encoding.ASCII.GetBytes(macLower);
+        var expectedBytes = System.Text.Encoding.ASCII.GetBytes(mac);
         var actualBytes = System.Text.Encoding.ASCII.GetBytes(signaturePart);
         // FixedTimeEquals returns false when the lengths differ. Because the expected hex is
         // lowercased, an uppercase v1 value never matches.
