@@ -100,13 +100,13 @@ public static class RalratecReports
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // Offset 0 requests the first page.
-        int? cursor = 0;
+        int? offset = 0;
         do
         {
             // ReportQuery is copied with a with-expression, so the caller's query is never
             // changed. Cursor is cleared so that only offset paging is sent, and pageSize replaces
             // any Limit the caller set.
-            var pageQuery = (query ?? new ReportQuery()) with { Limit = pageSize, Offset = cursor, Cursor = null };
+            var pageQuery = (query ?? new ReportQuery()) with { Limit = pageSize, Offset = offset, Cursor = null };
             // Each page's document is disposed at the end of its loop pass. It stays open while
             // the consumer handles that page's yielded items.
             using var doc = await client.ListReportLearnersAsync(pageQuery, cancellationToken).ConfigureAwait(false);
@@ -119,10 +119,10 @@ public static class RalratecReports
             var root = doc.RootElement;
             // Paging stops when nextOffset is missing, null or not a number. GetInt32 throws if
             // the number does not fit in an int.
-            cursor = root.TryGetProperty("nextOffset", out var n) && n.ValueKind == JsonValueKind.Number
+            offset = root.TryGetProperty("nextOffset", out var n) && n.ValueKind == JsonValueKind.Number
                 ? n.GetInt32()
                 : null;
-        } while (cursor.HasValue);
+        } while (offset.HasValue);
     }
 
     /// <summary>
