@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace Ralratec.Sdk;
 
 /// <summary>
-/// Client for the Ralratec Conversational API (<c>/agent/v1</c>). The default instance binds to the parent
+/// Client for the Ralratec Conversational API (<c>api/sdk/v1/</c>). The default instance binds to the parent
 /// org the API key was issued for; use <see cref="WithSubOrg"/> / <see cref="ForParentOrg"/> for the rest.
 /// </summary>
 public interface IRalratecClient
@@ -54,14 +54,14 @@ public interface IRalratecClient
     Task<HttpResponseMessage> SendAsync(RalratecRequest request, CancellationToken cancellationToken = default);
 
     /// <summary>Messaging platforms — WhatsApp — via the Twilio-style Messaging REST surface.
-    /// <c>client.WhatsApp.Messages.CreateAsync(...)</c>.</summary>
+    /// <c>client.WhatsApp.SendTextAsync(...)</c>.</summary>
     RalratecWhatsApp WhatsApp => new(this);
 
     /// <summary>Video generation. <c>client.Videos.CreateAsync(...)</c>.</summary>
     RalratecVideos Videos => new(this);
 
     /// <summary>Outbound voice calls. <c>client.Calls.CreateAsync(...)</c> dials with the appearance
-    /// (name + number) the Placement resolves; end it with <see cref="EndSessionAsync"/>.</summary>
+    /// (name + number) the Placement resolves; end it with <see cref="RalratecCalls.EndAsync"/>.</summary>
     RalratecCalls Calls => new(this);
 }
 

@@ -58,7 +58,7 @@ public sealed record ScoringTrait(
     string? Key = null);
 
 /// <summary>
-/// The opt-in scoring block on <see cref="OrgAgentPayload"/>: the agent itself is
+/// The opt-in scoring block on <see cref="AgentSpec"/>: the agent itself is
 /// the source of truth for what it expects, and runs declaratively off configure.
 /// It configures exactly two things — a post-call scorecard and the
 /// optional live signal — consumed by the app's declarative scoring runtime.

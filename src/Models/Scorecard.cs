@@ -13,7 +13,7 @@ namespace Ralratec.Sdk.Models;
 /// additive transparency signals. They're null when the caller's session
 /// wasn't routed via the per-criterion plumbing, so no signals resolve.
 /// Use <see cref="Scorecard.IsLowCoverage"/> and
-/// <see cref="ScorecardCriterion.IsCovered"/> for the gated branches the
+/// <see cref="ScorecardCriterion.Covered"/> for the gated branches the
 /// dashboard wants.
 /// </para>
 /// </summary>

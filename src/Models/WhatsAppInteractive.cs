@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace Ralratec.Sdk.Models;
 
 /// <summary>
-/// What goes into <see cref="WhatsAppMessages"/>'s send call to ask the reader
+/// What goes into <see cref="RalratecWhatsApp"/>'s send call to ask the reader
 /// to do something rather than say something.
 ///
 /// Reply buttons are for a choice they already know. The List button opens a

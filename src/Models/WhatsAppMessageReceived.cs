@@ -8,7 +8,7 @@ namespace Ralratec.Sdk.Models;
 /// The payload of `whatsapp.message.received`.
 ///
 /// Read it with <see cref="Read"/> when you took the event off a
-/// <see cref="WebhookClient"/> rather than having one posted at you.
+/// <see cref="RalratecWebhooks"/> rather than having one posted at you.
 /// </summary>
 public sealed record WhatsAppMessageReceived(
 	/// The Cloud API's `wamid.` - the id Meta itself uses.
