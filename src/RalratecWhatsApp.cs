@@ -252,7 +252,7 @@ public sealed partial class RalratecWhatsApp
     /// await foreach (WhatsAppCharge charge in client.WhatsApp.ListAllChargesAsync(
     ///                    from: DateTimeOffset.UtcNow.AddDays(-30), pageSize: 200))
     /// {
-    ///     Console.WriteLine($"{charge.To}: {charge.Total.Micros}µ");
+    ///     Console.WriteLine($"{charge.MessageId}: {charge.ChargedMicro}µ");
     /// }
     /// </code>
     /// </example>
@@ -461,21 +461,20 @@ public sealed partial class RalratecWhatsApp
     /// <summary>Submits a new template to Meta.</summary>
     /// <example>
     /// <code>
-    /// WhatsAppTemplateButton button = new(
-    ///     type: "URL",
-    ///     text: "View",
-    ///     url: "https://example.com/charts/{{1}}",
-    ///     example: new[] { "demo" });
+    /// WhatsAppTemplateButton button = WhatsAppTemplateButton.Website(
+    ///     "View",
+    ///     "https://example.com/charts/{{1}}",
+    ///     "https://example.com/charts/demo");
     ///
-    /// WhatsAppTemplateInput request = new(
-    ///     name: "mortgage_inform",
-    ///     language: "es",
-    ///     category: "UTILITY",
-    ///     components: new object[]
-    ///     {
-    ///         new { type = "BODY", text = "Hello {{1}}, your mortgage study is ready." },
-    ///         new { type = "BUTTONS", buttons = new[] { button } },
-    ///     });
+    /// WhatsAppTemplateInput request = new()
+    /// {
+    ///     NumberId = numberId,
+    ///     Name = "mortgage_inform",
+    ///     Language = "es",
+    ///     Category = "UTILITY",
+    ///     Body = "Hello {{1}}, your mortgage study is ready.",
+    ///     Buttons = new[] { button },
+    /// };
     ///
     /// WhatsAppTemplate created = await client.WhatsApp.CreateTemplateAsync(request);
     /// </code>
@@ -568,7 +567,7 @@ public sealed partial class RalratecWhatsApp
     /// <example>
     /// <code>
     /// WhatsAppTemplateLibrary library = await client.WhatsApp.ListTemplateLibraryAsync(
-    ///     new WhatsAppTemplateLibraryQuery(language: "es", category: "UTILITY"));
+    ///     new WhatsAppTemplateLibraryQuery { Language = "es", Category = "UTILITY" });
     /// </code>
     /// </example>
     public Task<WhatsAppTemplateLibrary> ListTemplateLibraryAsync(WhatsAppTemplateLibraryQuery? query=null, CancellationToken cancellationToken=default)=>TypedAsync<WhatsAppTemplateLibrary>(new RalratecRequest(HttpMethod.Get,"whatsapp/templates/library"+Query(("numberId",query?.NumberId),("language",query?.Language),("category",query?.Category),("industry",query?.Industry),("topic",query?.Topic),("usecase",query?.Usecase),("search",query?.Search),("source",query?.Source))),cancellationToken);
@@ -577,7 +576,10 @@ public sealed partial class RalratecWhatsApp
     /// <example>
     /// <code>
     /// WhatsAppTemplate created = await client.WhatsApp.CreateTemplateFromLibraryAsync(
-    ///     new WhatsAppLibraryTemplateInput(numberId, "META", "utility_alert", "en", "order_alert"));
+    ///     new WhatsAppLibraryTemplateInput
+    ///     {
+    ///         NumberId = numberId, Source = "whatsapp", LibraryName = "utility_alert", Language = "en", Name = "order_alert",
+    ///     });
     /// </code>
     /// </example>
     public Task<WhatsAppTemplate> CreateTemplateFromLibraryAsync(WhatsAppLibraryTemplateInput input,CancellationToken cancellationToken=default){if(input is null)throw new ArgumentNullException(nameof(input));var body=new{numberId=Required(input.NumberId,nameof(input.NumberId)),source=Required(input.Source,nameof(input.Source)),libraryName=Required(input.LibraryName,nameof(input.LibraryName)),language=Required(input.Language,nameof(input.Language)),name=Required(input.Name,nameof(input.Name)),buttons=(input.Buttons??Array.Empty<WhatsAppLibraryButtonInput>()).Select(b=>new{url=b?.Url,urlExample=b?.UrlExample,phoneNumber=b?.PhoneNumber}).ToArray()};return TypedAsync<WhatsAppTemplate>(new RalratecRequest(HttpMethod.Post,"whatsapp/templates/library"){Content=Json(body)},cancellationToken);}
@@ -599,11 +601,15 @@ public sealed partial class RalratecWhatsApp
     /// <example>
     /// <code>
     /// WhatsAppSequence sequence = await client.WhatsApp.CreateSequenceAsync("Build main",
-    ///     new WhatsAppSequenceDefinition(new[]
+    ///     new WhatsAppSequenceDefinition
     ///     {
-    ///         new WhatsAppSequenceStep.Action("send", "send_template", new { request }, next: "end"),
-    ///         WhatsAppSequenceStep.End("end"),
-    ///     }, startAt: "send"));
+    ///         Start = new WhatsAppSequenceStart("welcome", "en"),
+    ///         Steps = new[]
+    ///         {
+    ///             WhatsAppSequenceStep.Message("send", "Thanks for joining."),
+    ///             WhatsAppSequenceStep.End("end"),
+    ///         },
+    ///     });
     /// </code>
     /// </example>
     public Task<WhatsAppSequence> CreateSequenceAsync(string name, WhatsAppSequenceDefinition draft,
@@ -935,7 +941,7 @@ public sealed partial class RalratecWhatsApp
     /// await client.WhatsApp.RequestCallPermissionAsync(
     ///     numberId,
     ///     to,
-    ///     new WhatsAppCallPermissionRequest(Text: "May we call you about this request?"));
+    ///     new WhatsAppCallPermissionRequest { Text = "May we call you about this request?" });
     /// </code>
     /// </example>
     public Task<WhatsAppCallPermissionResult> RequestCallPermissionAsync(
@@ -1003,7 +1009,7 @@ public sealed partial class RalratecWhatsApp
     /// WhatsAppCall call = await client.WhatsApp.StartCallAsync(
     ///     numberId,
     ///     to,
-    ///     new WhatsAppCallOptions(AgentId: "support-agent", ClientRef: "case-123"));
+    ///     new WhatsAppCallOptions { AgentId = "support-agent", ClientRef = "case-123" });
     /// </code>
     /// </example>
     public Task<WhatsAppCall> StartCallAsync(

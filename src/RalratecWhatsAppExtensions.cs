@@ -37,9 +37,9 @@ public partial class RalratecWhatsApp
     /// <param name="cancellationToken">Token used to cancel the run.</param>
     /// <example>
     /// <code>
-    /// await foreach (WhatsAppBulkOutcome outcome in service.SendTemplatesAsync("number", items))
+    /// await foreach (WhatsAppBulkOutcome outcome in client.WhatsApp.SendTemplatesAsync("number", items))
     /// {
-    ///     Console.WriteLine(outcome.Item.Id + ": " + outcome.Result?.MessageId);
+    ///     Console.WriteLine(outcome.Item.Id + ": " + outcome.Result?.Id);
     /// }
     /// </code>
     /// </example>
