@@ -570,7 +570,20 @@ public sealed partial class RalratecWhatsApp
     ///     new WhatsAppTemplateLibraryQuery { Language = "es", Category = "UTILITY" });
     /// </code>
     /// </example>
-    public Task<WhatsAppTemplateLibrary> ListTemplateLibraryAsync(WhatsAppTemplateLibraryQuery? query=null, CancellationToken cancellationToken=default)=>TypedAsync<WhatsAppTemplateLibrary>(new RalratecRequest(HttpMethod.Get,"whatsapp/templates/library"+Query(("numberId",query?.NumberId),("language",query?.Language),("category",query?.Category),("industry",query?.Industry),("topic",query?.Topic),("usecase",query?.Usecase),("search",query?.Search),("source",query?.Source))),cancellationToken);
+    public Task<WhatsAppTemplateLibrary> ListTemplateLibraryAsync(
+        WhatsAppTemplateLibraryQuery? query = null,
+        CancellationToken cancellationToken = default) =>
+        TypedAsync<WhatsAppTemplateLibrary>(
+            new RalratecRequest(HttpMethod.Get, "whatsapp/templates/library" + Query(
+                ("numberId", query?.NumberId),
+                ("language", query?.Language),
+                ("category", query?.Category),
+                ("industry", query?.Industry),
+                ("topic", query?.Topic),
+                ("usecase", query?.Usecase),
+                ("search", query?.Search),
+                ("source", query?.Source))),
+            cancellationToken);
 
     /// <summary>Creates a template from a Meta library example.</summary>
     /// <example>
@@ -582,7 +595,30 @@ public sealed partial class RalratecWhatsApp
     ///     });
     /// </code>
     /// </example>
-    public Task<WhatsAppTemplate> CreateTemplateFromLibraryAsync(WhatsAppLibraryTemplateInput input,CancellationToken cancellationToken=default){if(input is null)throw new ArgumentNullException(nameof(input));var body=new{numberId=Required(input.NumberId,nameof(input.NumberId)),source=Required(input.Source,nameof(input.Source)),libraryName=Required(input.LibraryName,nameof(input.LibraryName)),language=Required(input.Language,nameof(input.Language)),name=Required(input.Name,nameof(input.Name)),buttons=(input.Buttons??Array.Empty<WhatsAppLibraryButtonInput>()).Select(b=>new{url=b?.Url,urlExample=b?.UrlExample,phoneNumber=b?.PhoneNumber}).ToArray()};return TypedAsync<WhatsAppTemplate>(new RalratecRequest(HttpMethod.Post,"whatsapp/templates/library"){Content=Json(body)},cancellationToken);}
+    public Task<WhatsAppTemplate> CreateTemplateFromLibraryAsync(
+        WhatsAppLibraryTemplateInput input,
+        CancellationToken cancellationToken = default)
+    {
+        if (input is null)
+        {
+            throw new ArgumentNullException(nameof(input));
+        }
+
+        var body = new
+        {
+            numberId = Required(input.NumberId, nameof(input.NumberId)),
+            source = Required(input.Source, nameof(input.Source)),
+            libraryName = Required(input.LibraryName, nameof(input.LibraryName)),
+            language = Required(input.Language, nameof(input.Language)),
+            name = Required(input.Name, nameof(input.Name)),
+            buttons = (input.Buttons ?? Array.Empty<WhatsAppLibraryButtonInput>())
+                .Select(b => new { url = b?.Url, urlExample = b?.UrlExample, phoneNumber = b?.PhoneNumber })
+                .ToArray(),
+        };
+        return TypedAsync<WhatsAppTemplate>(
+            new RalratecRequest(HttpMethod.Post, "whatsapp/templates/library") { Content = Json(body) },
+            cancellationToken);
+    }
 
     /// <summary>Lists drafts and published versions.</summary>
     public async Task<IReadOnlyList<WhatsAppSequence>> ListSequencesAsync(CancellationToken cancellationToken = default)
