@@ -10,7 +10,7 @@ public sealed record RalratecUploadPart
         long Size,
         string Method,
         string Url,
-        global::System.DateTimeOffset ExpiresAt
+        DateTimeOffset ExpiresAt
     )
     {
         this.PartNumber = PartNumber;
@@ -32,9 +32,9 @@ public sealed record RalratecUploadPart
     /// DateTimeOffset compares UTC instants, so checking against DateTimeOffset.UtcNow works
     /// whatever offset the value carries.
     /// </summary>
-    public global::System.DateTimeOffset ExpiresAt { get; init; }
+    public DateTimeOffset ExpiresAt { get; init; }
 
-    public void Deconstruct(out int PartNumber, out long Size, out string Method, out string Url, out global::System.DateTimeOffset ExpiresAt)
+    public void Deconstruct(out int PartNumber, out long Size, out string Method, out string Url, out DateTimeOffset ExpiresAt)
     {
         PartNumber = this.PartNumber;
         Size = this.Size;

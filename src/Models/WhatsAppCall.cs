@@ -12,7 +12,7 @@ namespace Ralratec.Sdk.Models {
         /// Keep this parameter order in step with Deconstruct. Replayed and Ending are not taken
         /// here and stay null unless set in an initializer.
         /// </summary>
-        public WhatsAppCall(string Id, string NumberId, string ConversationId, string Direction, string Status, string From, string To, string AgentId, string StartedBy, System.Collections.Generic.IReadOnlyDictionary<string, string> Context, string ClientRef, string EndUserRef, System.DateTimeOffset CreatedAt, System.DateTimeOffset? AnsweredAt, System.DateTimeOffset? EndedAt, int? DurationSeconds, string EndReason, Ralratec.Sdk.Models.RalratecCallResults Results, bool Test)
+        public WhatsAppCall(string Id, string NumberId, string ConversationId, string Direction, string Status, string From, string To, string AgentId, string StartedBy, IReadOnlyDictionary<string, string> Context, string ClientRef, string EndUserRef, DateTimeOffset CreatedAt, DateTimeOffset? AnsweredAt, DateTimeOffset? EndedAt, int? DurationSeconds, string EndReason, RalratecCallResults Results, bool Test)
         {
             this.Id = Id;
             this.NumberId = NumberId;
@@ -45,15 +45,15 @@ namespace Ralratec.Sdk.Models {
         public string To { get; init; }
         public string AgentId { get; init; }
         public string StartedBy { get; init; }
-        public System.Collections.Generic.IReadOnlyDictionary<string, string> Context { get; init; }
+        public IReadOnlyDictionary<string, string> Context { get; init; }
         public string ClientRef { get; init; }
         public string EndUserRef { get; init; }
-        public System.DateTimeOffset CreatedAt { get; init; }
-        public System.DateTimeOffset? AnsweredAt { get; init; }
-        public System.DateTimeOffset? EndedAt { get; init; }
+        public DateTimeOffset CreatedAt { get; init; }
+        public DateTimeOffset? AnsweredAt { get; init; }
+        public DateTimeOffset? EndedAt { get; init; }
         public int? DurationSeconds { get; init; }
         public string EndReason { get; init; }
-        public Ralratec.Sdk.Models.RalratecCallResults Results { get; init; }
+        public RalratecCallResults Results { get; init; }
         public bool Test { get; init; }
         /// <summary>
         /// Replayed and Ending sit outside the constructor and Deconstruct. They can be set only
@@ -64,7 +64,7 @@ namespace Ralratec.Sdk.Models {
         /// <summary>
         /// Yields the constructor's 19 values in the same order, leaving out Replayed and Ending.
         /// </summary>
-        public void Deconstruct(out string Id, out string NumberId, out string ConversationId, out string Direction, out string Status, out string From, out string To, out string AgentId, out string StartedBy, out System.Collections.Generic.IReadOnlyDictionary<string, string> Context, out string ClientRef, out string EndUserRef, out System.DateTimeOffset CreatedAt, out System.DateTimeOffset? AnsweredAt, out System.DateTimeOffset? EndedAt, out int? DurationSeconds, out string EndReason, out Ralratec.Sdk.Models.RalratecCallResults Results, out bool Test)
+        public void Deconstruct(out string Id, out string NumberId, out string ConversationId, out string Direction, out string Status, out string From, out string To, out string AgentId, out string StartedBy, out IReadOnlyDictionary<string, string> Context, out string ClientRef, out string EndUserRef, out DateTimeOffset CreatedAt, out DateTimeOffset? AnsweredAt, out DateTimeOffset? EndedAt, out int? DurationSeconds, out string EndReason, out RalratecCallResults Results, out bool Test)
         {
             Id = this.Id;
             NumberId = this.NumberId;

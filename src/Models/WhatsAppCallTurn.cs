@@ -6,7 +6,7 @@ namespace Ralratec.Sdk.Models {
         /// At is nullable, so a turn may carry no time. Keep parameter order in step with
         /// Deconstruct.
         /// </summary>
-        public WhatsAppCallTurn(string Role, string Text, System.DateTimeOffset? At)
+        public WhatsAppCallTurn(string Role, string Text, DateTimeOffset? At)
         {
             this.Role = Role;
             this.Text = Text;
@@ -14,8 +14,8 @@ namespace Ralratec.Sdk.Models {
         }
         public string Role { get; init; }
         public string Text { get; init; }
-        public System.DateTimeOffset? At { get; init; }
-        public void Deconstruct(out string Role, out string Text, out System.DateTimeOffset? At)
+        public DateTimeOffset? At { get; init; }
+        public void Deconstruct(out string Role, out string Text, out DateTimeOffset? At)
         {
             Role = this.Role;
             Text = this.Text;
