@@ -4,7 +4,7 @@ namespace Ralratec.Sdk.Models;
 /// Record equality compares Modes by reference, not by the modes it lists.
 /// </summary>
 public sealed record AgentLiveSettings(
-    System.Collections.Generic.IReadOnlyList<string> Modes,
+    IReadOnlyList<string> Modes,
     string DefaultMode,
     string? AvatarId,
     int? MaxMinutes,

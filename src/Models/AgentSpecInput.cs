@@ -15,7 +15,7 @@ public sealed record AgentSpecInput
     public AgentKnowledge Knowledge { get; init; } = default!;
     public AgentExperience Experience { get; init; } = default!;
     public AgentSessionSettings Session { get; init; } = default!;
-    public System.Collections.Generic.IReadOnlyList<string>? Placements { get; init; }
+    public IReadOnlyList<string>? Placements { get; init; }
     public AgentScoring? Scoring { get; init; }
     public AgentPractice Practice { get; init; } = default!;
 }

@@ -9,9 +9,9 @@ namespace Ralratec.Sdk.Models
         string AgentName,
         string Timezone,
         RalratecJourneySettings Settings,
-        System.DateTimeOffset? StartsAt,
-        System.DateTimeOffset? EndsAt,
-        System.DateTimeOffset CreatedAt
+        DateTimeOffset? StartsAt,
+        DateTimeOffset? EndsAt,
+        DateTimeOffset CreatedAt
     )
     {
         /// <summary>

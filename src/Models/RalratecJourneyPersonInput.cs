@@ -10,6 +10,6 @@ namespace Ralratec.Sdk.Models
     {
         public string? Email { get; init; }
         public string? ConsentSource { get; init; }
-        public System.Collections.Generic.IReadOnlyDictionary<string, string>? Context { get; init; }
+        public IReadOnlyDictionary<string, string>? Context { get; init; }
     }
 }

@@ -6,7 +6,7 @@ namespace Ralratec.Sdk.Models
     public sealed record RalratecJourneySettings(
         int? CallingStart,
         int? CallingEnd,
-        System.Collections.Generic.IReadOnlyList<int> Days,
+        IReadOnlyList<int> Days,
         int? MaxAttempts
     );
 }

@@ -10,6 +10,6 @@ namespace Ralratec.Sdk.Models
         int InProgress,
         int NotReached,
         int NeedsReview,
-        System.Collections.Generic.IReadOnlyList<RalratecJourneyOutcomeCount> Outcomes
+        IReadOnlyList<RalratecJourneyOutcomeCount> Outcomes
     );
 }

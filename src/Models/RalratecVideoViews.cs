@@ -20,7 +20,7 @@ public sealed record RalratecVideoViewEvent(
     double Percent,
     double FurthestSecond,
     bool Completed,
-    System.DateTimeOffset At)
+    DateTimeOffset At)
 {
     /// <summary>Gets the milestone.</summary>
     public int? Milestone { get; init; }
@@ -43,4 +43,4 @@ public sealed record RalratecVideoInsights(
 /// <summary>A page of video links, with the cursor for the next page.</summary>
 public sealed record RalratecVideoViewsPage(
     IReadOnlyList<RalratecVideoLink> Items,
-    System.DateTimeOffset? NextBefore);
+    DateTimeOffset? NextBefore);

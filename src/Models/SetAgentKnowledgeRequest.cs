@@ -4,6 +4,6 @@ namespace Ralratec.Sdk.Models;
 /// Record equality compares the DocumentIds list by reference, not by its ids.
 /// </summary>
 public sealed record SetAgentKnowledgeRequest(
-    System.Collections.Generic.IReadOnlyList<string> DocumentIds)
+    IReadOnlyList<string> DocumentIds)
 {
 }

@@ -123,7 +123,7 @@ public sealed record WhatsAppTemplateMessage(string Name, string Language)
     /// chained calls such as WithHeaderText then WithUrlButton send header first.
     /// </summary>
     private WhatsAppTemplateMessage With(object component)
-        => this with { Components = (Components ?? System.Array.Empty<object>()).Append(component).ToArray() };
+        => this with { Components = (Components ?? Array.Empty<object>()).Append(component).ToArray() };
 }
 
 /// <summary>

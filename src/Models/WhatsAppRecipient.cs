@@ -34,5 +34,5 @@ public sealed record WhatsAppRecipient
 /// </summary>
 public sealed record WhatsAppOptIn(
     [property: JsonConverter(typeof(RalratecUtcTimeConverter))]
-        System.DateTimeOffset At,
+        DateTimeOffset At,
     string Source);

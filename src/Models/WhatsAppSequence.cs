@@ -9,7 +9,7 @@ public sealed record WhatsAppSequenceDefinition
     /// <summary>
     /// ToBody enumerates this list, so it must not be set to null.
     /// </summary>
-    public IReadOnlyList<WhatsAppSequenceStep> Steps { get; init; } = System.Array.Empty<WhatsAppSequenceStep>();
+    public IReadOnlyList<WhatsAppSequenceStep> Steps { get; init; } = Array.Empty<WhatsAppSequenceStep>();
     public WhatsAppSequenceGrading Grading { get; init; }
     public int? ExpireHours { get; init; }
 
@@ -51,7 +51,7 @@ public sealed record WhatsAppSequenceStart(string TemplateName, string Language)
         {
             ["name"] = TemplateName,
             ["language"] = Language,
-            ["values"] = NamedValues ?? (object)Values ?? System.Array.Empty<string>(),
+            ["values"] = NamedValues ?? (object)Values ?? Array.Empty<string>(),
             ["headerMedia"] = HeaderMedia,
             ["headerVideo"] = HeaderVideo,
         }.Where(kv => kv.Value is not null).ToDictionary(kv => kv.Key, kv => kv.Value),
