@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -179,20 +178,10 @@ public sealed class RalratecCalls
             cancellationToken);
     }
 
-    private static HttpContent Json<T>(T value) =>
-        new StringContent(JsonSerializer.Serialize(value, RalratecJson.Options), Encoding.UTF8, "application/json");
+    private static HttpContent Json<T>(T value) => RalratecJson.Content(value);
 
-    private async Task<T> TypedAsync<T>(RalratecRequest request, CancellationToken ct)
-    {
-        using var response = await _client.SendAsync(request, ct).ConfigureAwait(false);
-        if (!response.IsSuccessStatusCode)
-            throw await RalratecApiException.FromResponseAsync(response, ct).ConfigureAwait(false);
-        await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        var value = await JsonSerializer.DeserializeAsync<T>(stream, RalratecJson.Options, ct).ConfigureAwait(false);
-        // A JSON null body throws only for reference types. For a struct such as JsonElement it
-        // comes back as a Null element.
-        return value ?? throw new JsonException("Ralratec returned an empty body.");
-    }
+    private Task<T> TypedAsync<T>(RalratecRequest request, CancellationToken ct) =>
+        RalratecJson.ReadAsync<T>(_client, request, ct);
 
     /// <summary>
     /// Rejects null, empty and whitespace-only values. Any other value is returned unchanged,

@@ -1,5 +1,3 @@
-using System.Text;
-using System.Text.Json;
 using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk;
@@ -17,23 +15,11 @@ public sealed class RalratecVideos
     public Task<RalratecVideoUploadStarted> CreateAsync(
         RalratecVideoUpload upload,
         CancellationToken cancellationToken = default) =>
-        TypedAsync<RalratecVideoUploadStarted>(
+        RalratecJson.ReadAsync<RalratecVideoUploadStarted>(
+            _client,
             new RalratecRequest(HttpMethod.Post, "videos")
             {
-                Content = Json(upload ?? throw new ArgumentNullException(nameof(upload)))
+                Content = RalratecJson.Content(upload ?? throw new ArgumentNullException(nameof(upload)))
             },
             cancellationToken);
-
-    private static HttpContent Json<T>(T value) =>
-        new StringContent(JsonSerializer.Serialize(value, RalratecJson.Options), Encoding.UTF8, "application/json");
-
-    private async Task<T> TypedAsync<T>(RalratecRequest request, CancellationToken ct)
-    {
-        using var response = await _client.SendAsync(request, ct).ConfigureAwait(false);
-        if (!response.IsSuccessStatusCode)
-            throw await RalratecApiException.FromResponseAsync(response, ct).ConfigureAwait(false);
-        await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        var value = await JsonSerializer.DeserializeAsync<T>(stream, RalratecJson.Options, ct).ConfigureAwait(false);
-        return value ?? throw new JsonException("Ralratec returned an empty body.");
-    }
 }

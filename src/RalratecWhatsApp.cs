@@ -1217,32 +1217,14 @@ public sealed partial class RalratecWhatsApp
     /// Every body goes through the shared RalratecJson.Options and is sent as UTF-8
     /// application/json.
     /// </summary>
-    private static HttpContent Json<T>(T value) =>
-        new StringContent(System.Text.Json.JsonSerializer.Serialize(value, RalratecJson.Options),
-            Encoding.UTF8, "application/json");
+    private static HttpContent Json<T>(T value) => RalratecJson.Content(value);
 
     /// <summary>
-    /// A non-success status throws RalratecApiException built from the response. A body that
-    /// deserializes to null, such as the JSON literal null, throws JsonException rather than
-    /// returning a null T. The response is disposed once the value is read.
+    /// A non-success status throws RalratecApiException built from the response; a null body
+    /// throws JsonException. See <see cref="RalratecJson.ReadAsync{T}"/>.
     /// </summary>
-    private async Task<T> TypedAsync<T>(RalratecRequest request, CancellationToken ct)
-    {
-        HttpResponseMessage response = await _client.SendAsync(request, ct).ConfigureAwait(false);
-        using (response)
-        {
-            if (!response.IsSuccessStatusCode)
-            {
-                throw await RalratecApiException.FromResponseAsync(response, ct).ConfigureAwait(false);
-            }
-
-            // Deserialized straight from the stream, so the body is never held as one string.
-            await using Stream stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            T? value = await System.Text.Json.JsonSerializer.DeserializeAsync<T>(
-                stream, RalratecJson.Options, ct).ConfigureAwait(false);
-            return value ?? throw new System.Text.Json.JsonException("Ralratec returned an empty body.");
-        }
-    }
+    private Task<T> TypedAsync<T>(RalratecRequest request, CancellationToken ct) =>
+        RalratecJson.ReadAsync<T>(_client, request, ct);
 
     /// <summary>
     /// For endpoints whose success body carries nothing needed; the response is disposed unread.
