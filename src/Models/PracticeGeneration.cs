@@ -1,6 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Text.Json;
-
 namespace Ralratec.Sdk.Models;
 
 /// <summary>Request body for generating a rubric.</summary>

@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace Ralratec.Sdk.Models;
 
 /// <summary>Who the agent is talking to.</summary>

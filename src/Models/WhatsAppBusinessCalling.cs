@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Ralratec.Sdk.Models
 {
     public sealed record WhatsAppBusinessCalling(bool Available, string? Reason);

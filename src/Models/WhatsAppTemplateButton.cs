@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Ralratec.Sdk.Models;
 
 /// <summary>A single button under a WhatsApp template's body — see

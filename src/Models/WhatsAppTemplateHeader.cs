@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Ralratec.Sdk.Models;
 
 /// <summary>A header that is not just a line of text — an image, a video, a document or a

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Ralratec.Sdk.Models;
 
 /// <summary>The body of a template create or update call — the template plus the WhatsApp

@@ -1,7 +1,6 @@
 // Part of the plain in-memory stand-in for the Ralratec API (see Program.cs), not the platform.
 using System.Globalization;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace RalratecServer;

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
 

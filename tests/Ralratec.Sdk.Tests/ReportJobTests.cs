@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
