@@ -49,7 +49,7 @@ public interface IRalratecClient
     /// timeout, retry, and exception mapping — and return the raw <see cref="HttpResponseMessage"/>;
     /// the caller owns the response and must dispose it. Use it for response shapes the endpoint
     /// helpers don't model (binary bodies such as exports, or responses from a newer API version).
-    /// Resource requests take fully-qualified URLs (base URL + path), not paths relative to it.
+    /// Resource requests take a path relative to the API prefix, <c>api/sdk/v1/</c>.
     /// </summary>
     Task<HttpResponseMessage> SendAsync(RalratecRequest request, CancellationToken cancellationToken = default);
 
