@@ -281,7 +281,8 @@ public sealed class WhatsAppJobTests(StandInServer server)
                 await whatsApp.SendTextAsync(Number, person, "Hi"),
                 await whatsApp.SendTextAsync(Number, person, "Again"),
             };
-            var now = DateTimeOffset.UtcNow;
+            // The server's time of the last send: its stamps can run a millisecond past this clock.
+            var now = sent[2].EstimatedSendAt!.Value;
 
             var upToNow = await whatsApp.ListChargesAsync(now.AddSeconds(-1), now);
             var balance = await whatsApp.GetBalanceAsync();
