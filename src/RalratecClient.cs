@@ -672,12 +672,7 @@ public sealed class RalratecClient : IRalratecClient
         }
     }
 
-    private static ByteArrayContent Json<T>(T value)
-    {
-        var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value, RalratecJson.Options));
-        content.Headers.ContentType = new MediaTypeHeaderValue("application/json") { CharSet = "utf-8" };
-        return content;
-    }
+    private static HttpContent Json<T>(T value) => RalratecJson.Content(value);
 
     /// <summary>
     /// Escaping keeps an id inside one path segment. For example, "a/b" becomes "a%2Fb" instead of

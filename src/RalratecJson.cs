@@ -1,4 +1,4 @@
-using System.Text;
+using System.Net.Http.Headers;
 using System.Text.Json;
 
 namespace Ralratec.Sdk;
@@ -18,8 +18,12 @@ internal static class RalratecJson
     /// <summary>
     /// Every body goes through <see cref="Options"/> and is sent as UTF-8 application/json.
     /// </summary>
-    internal static HttpContent Content<T>(T value) =>
-        new StringContent(JsonSerializer.Serialize(value, Options), Encoding.UTF8, "application/json");
+    internal static HttpContent Content<T>(T value)
+    {
+        var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value, Options));
+        content.Headers.ContentType = new MediaTypeHeaderValue("application/json") { CharSet = "utf-8" };
+        return content;
+    }
 
     /// <summary>
     /// Sends <paramref name="request"/> through the client's pipeline. A non-success status throws
