@@ -72,8 +72,7 @@ public sealed class RalratecRetryHandler : DelegatingHandler
                 {
                     if (total.IsCancellationRequested)
                     {
-                        throw new OperationCanceledException(
-                            "Ralratec did not answer within the total timeout of " + totalTimeout + ".", ex);
+                        throw TotalTimeoutExceeded(totalTimeout, ex);
                     }
 
                     if (last)
@@ -92,8 +91,7 @@ public sealed class RalratecRetryHandler : DelegatingHandler
 
             if (!Fits(clock, wait, totalTimeout))
             {
-                throw new OperationCanceledException(
-                    "Ralratec did not answer within the total timeout of " + totalTimeout + ".");
+                throw TotalTimeoutExceeded(totalTimeout, null);
             }
 
             try
@@ -102,8 +100,7 @@ public sealed class RalratecRetryHandler : DelegatingHandler
             }
             catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
             {
-                throw new OperationCanceledException(
-                    "Ralratec did not answer within the total timeout of " + totalTimeout + ".", ex);
+                throw TotalTimeoutExceeded(totalTimeout, ex);
             }
         }
     }
@@ -121,6 +118,9 @@ public sealed class RalratecRetryHandler : DelegatingHandler
 
     /// <summary>250 ms, then 500 ms: short, and growing with each failed attempt.</summary>
     private static TimeSpan Backoff(int attempt) => FirstBackoff * (1 << (attempt - 1));
+
+    private static OperationCanceledException TotalTimeoutExceeded(TimeSpan totalTimeout, Exception? inner) =>
+        new("Ralratec did not answer within the total timeout of " + totalTimeout + ".", inner);
 
     private static bool Fits(Stopwatch clock, TimeSpan wait, TimeSpan totalTimeout) =>
         totalTimeout == Timeout.InfiniteTimeSpan || clock.Elapsed + wait < totalTimeout;
