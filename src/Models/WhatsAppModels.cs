@@ -68,8 +68,8 @@ public sealed record WhatsAppTemplateMessage(string Name, string Language)
     {
         // Lower-casing first means "VIDEO" is accepted and sent as "video"; a null kind fails here
         // instead.
-        string k = (kind ?? throw new ArgumentNullException(nameof(kind))).ToLowerInvariant();
-        if (k != "image" && k != "video" && k != "document")
+        string mediaKind = (kind ?? throw new ArgumentNullException(nameof(kind))).ToLowerInvariant();
+        if (mediaKind != "image" && mediaKind != "video" && mediaKind != "document")
             throw new ArgumentException("kind is image, video or document.", nameof(kind));
 
         // A dictionary rather than an anonymous type because the media property's name is the kind
@@ -77,7 +77,7 @@ public sealed record WhatsAppTemplateMessage(string Name, string Language)
         return With(new Dictionary<string, object>
         {
             ["type"] = "header",
-            ["parameters"] = new object[] { new Dictionary<string, object> { ["type"] = k, [k] = new { link } } }
+            ["parameters"] = new object[] { new Dictionary<string, object> { ["type"] = mediaKind, [mediaKind] = new { link } } }
         });
     }
 
