@@ -214,7 +214,7 @@ public sealed class RalratecClient : IRalratecClient
         int? limit = null, string? cursor = null, string? status = null, string? query = null,
         CancellationToken cancellationToken = default) =>
         SendJsonAsync<Page<AgentSpec>>(new RalratecRequest(HttpMethod.Get,
-            "agents" + Query(("status", status), ("q", query), ("limit", limit?.ToString(System.Globalization.CultureInfo.InvariantCulture)), ("cursor", cursor))), cancellationToken);
+            "agents" + RalratecWhatsApp.Query(("status", status), ("q", query), ("limit", limit?.ToString(System.Globalization.CultureInfo.InvariantCulture)), ("cursor", cursor))), cancellationToken);
 
     public Task<AgentSpec> CreateAgentAsync(AgentSpecInput spec, CancellationToken cancellationToken = default)
     {
@@ -289,7 +289,7 @@ public sealed class RalratecClient : IRalratecClient
     public Task<Page<KnowledgeDocument>> ListDocumentsAsync(
         int? limit = null, string? cursor = null, CancellationToken cancellationToken = default) =>
         SendJsonAsync<Page<KnowledgeDocument>>(new RalratecRequest(HttpMethod.Get,
-            "knowledge/documents" + Query(("limit", limit?.ToString(System.Globalization.CultureInfo.InvariantCulture)), ("cursor", cursor))), cancellationToken);
+            "knowledge/documents" + RalratecWhatsApp.Query(("limit", limit?.ToString(System.Globalization.CultureInfo.InvariantCulture)), ("cursor", cursor))), cancellationToken);
 
     public Task<KnowledgeDocument> UploadDocumentAsync(
         Stream content, string fileName, string? contentType = null, CancellationToken cancellationToken = default)
@@ -324,7 +324,7 @@ public sealed class RalratecClient : IRalratecClient
     public async Task<IReadOnlyList<Avatar>> ListAvatarsAsync(string? source = null, CancellationToken cancellationToken = default)
     {
         var page = await SendJsonAsync<ItemList<Avatar>>(
-            new RalratecRequest(HttpMethod.Get, "avatars" + Query(("source", source))), cancellationToken).ConfigureAwait(false);
+            new RalratecRequest(HttpMethod.Get, "avatars" + RalratecWhatsApp.Query(("source", source))), cancellationToken).ConfigureAwait(false);
         // A body without an items field yields an empty list rather than null.
         return page.Items ?? Array.Empty<Avatar>();
     }
@@ -515,7 +515,7 @@ public sealed class RalratecClient : IRalratecClient
 
     public Task<UsageReport> GetUsageAsync(UsageQuery? query = null, CancellationToken cancellationToken = default) =>
         SendJsonAsync<UsageReport>(new RalratecRequest(HttpMethod.Get,
-            "usage" + Query(
+            "usage" + RalratecWhatsApp.Query(
                 ("from", query?.From?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
                 ("to", query?.To?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
                 ("groupBy", query?.GroupBy))), cancellationToken);
@@ -688,29 +688,5 @@ public sealed class RalratecClient : IRalratecClient
         }
 
         return value;
-    }
-
-    /// <summary>
-    /// Null or empty values are dropped. The first kept pair gets '?' and the rest get '&amp;'. For
-    /// example, ("status", null), ("q", "a b"), ("limit", "5") gives "?q=a%20b&amp;limit=5". With
-    /// nothing kept the result is empty.
-    /// </summary>
-    private static string Query(params (string Key, string? Value)[] pairs)
-    {
-        var builder = new StringBuilder();
-        foreach (var (key, value) in pairs)
-        {
-            if (string.IsNullOrEmpty(value))
-            {
-                continue;
-            }
-
-            builder.Append(builder.Length == 0 ? '?' : '&');
-            builder.Append(Uri.EscapeDataString(key));
-            builder.Append('=');
-            builder.Append(Uri.EscapeDataString(value));
-        }
-
-        return builder.ToString();
     }
 }

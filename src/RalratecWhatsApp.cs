@@ -1196,7 +1196,7 @@ public sealed partial class RalratecWhatsApp
     /// empty string and the path stays as it is. Only the values are escaped; the names are
     /// literals. For example (a, "1"), (b, null), (c, "x y") gives "?a=1&amp;c=x%20y".
     /// </summary>
-    private static string Query(params (string Name, string? Value)[] parts)
+    internal static string Query(params (string Name, string? Value)[] parts)
     {
         var builder = new StringBuilder();
         foreach ((string name, string? value) in parts)
