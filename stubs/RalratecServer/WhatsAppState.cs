@@ -30,6 +30,7 @@ public sealed class WhatsAppState
         BalanceMicro = wa.GetValue("BalanceMicro", 100_000_000L);
         FeeMicro = wa.GetValue("FeeMicro", 5_000L);
         SendsPerSecond = wa.GetValue("SendsPerSecond", 0);
+        RetryAfterSeconds = wa.GetValue("RetryAfterSeconds", 1);
         Currency = wa["Currency"] ?? "USD";
     }
 
@@ -40,6 +41,9 @@ public sealed class WhatsAppState
 
     /// <summary>Sends a number may make in one second; 0 is no limit.</summary>
     public int SendsPerSecond { get; }
+
+    /// <summary>The Retry-After of a send refused for the rate; at least the one-second window.</summary>
+    public int RetryAfterSeconds { get; }
 
     public Dictionary<string, WaNumber> Numbers { get; } = new();
     public Dictionary<string, WaMedia> Media { get; } = new();
@@ -110,7 +114,7 @@ public sealed class WhatsAppState
         (opened, count) = now - opened >= TimeSpan.FromSeconds(1) ? (now, 0) : (opened, count);
         if (SendsPerSecond > 0 && count >= SendsPerSecond)
         {
-            throw new ApiError(429, "RATE_LIMITED", "The number sends at most " + SendsPerSecond + " messages a second.") { RetryAfterSeconds = 1 };
+            throw new ApiError(429, "RATE_LIMITED", "The number sends at most " + SendsPerSecond + " messages a second.") { RetryAfterSeconds = RetryAfterSeconds };
         }
 
         if (BalanceMicro < FeeMicro)
