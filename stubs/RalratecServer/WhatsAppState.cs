@@ -42,7 +42,7 @@ public sealed class WhatsAppState
     /// <summary>Sends a number may make in one second; 0 is no limit.</summary>
     public int SendsPerSecond { get; }
 
-    /// <summary>The Retry-After of a send refused for the rate; at least the one-second window.</summary>
+    /// <summary>The Retry-After, in seconds, of a send refused for the rate; by default the one-second window.</summary>
     public int RetryAfterSeconds { get; }
 
     public Dictionary<string, WaNumber> Numbers { get; } = new();
