@@ -21,11 +21,13 @@ public sealed class WhatsAppRuleTests(StandInServer server)
         // Compiles the send path in this process first, so that its first run cannot take the
         // timed run below past its total timeout.
         await server.Client().WhatsApp.SendTemplatesAsync(Number, Items("warm-up")).ToListAsync();
-        await WhatsAppTesting.OwnAsync(new[] { "--Ralratec:WhatsApp:SendsPerSecond=3", "--Ralratec:WhatsApp:RetryAfterSeconds=3" }, async own =>
+        await WhatsAppTesting.OwnAsync(new[] { "--Ralratec:WhatsApp:SendsPerSecond=1", "--Ralratec:WhatsApp:RetryAfterSeconds=3" }, async own =>
         {
             // A client with the usual timeouts makes a new stand-in's slow first request. Within a
             // total of two seconds the retry handler cannot wait a three-second Retry-After, so
-            // the 429 reaches the bulk run, which has to wait it out itself.
+            // the 429 reaches the bulk run, which has to wait it out itself. At one send a second,
+            // four sends span at least three seconds however slowly the machine runs, and each of
+            // the three 429s a fast machine meets is waited out for three to 3.6 seconds.
             var before = await own.Client().WhatsApp.GetBalanceAsync();
             var options = own.Options();
             options.TotalTimeout = TimeSpan.FromSeconds(2);
@@ -35,7 +37,7 @@ public sealed class WhatsAppRuleTests(StandInServer server)
             var outcomes = await whatsApp.SendTemplatesAsync(Number, Items("1", "2", "3", "4"), new WhatsAppBulkOptions { Concurrency = 4 }).ToListAsync();
 
             Assert.All(outcomes, o => Assert.Null(o.Error));
-            Assert.InRange(clock.Elapsed, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(6));
+            Assert.InRange(clock.Elapsed, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(15));
             Assert.Equal(before.BalanceMicro - 4 * 5_000, (await whatsApp.GetBalanceAsync()).BalanceMicro);
         });
     }
