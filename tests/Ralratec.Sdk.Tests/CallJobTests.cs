@@ -3,7 +3,7 @@ using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
 
-/// <summary>Jobs 13–15: outbound phone calls, the do-not-call list and call journeys, against the stand-in.</summary>
+/// <summary>Outbound phone calls, the do-not-call list and call journeys, against the stand-in.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class CallJobTests(StandInServer server)
 {
@@ -17,7 +17,7 @@ public sealed class CallJobTests(StandInServer server)
     private static string Phone() => "+1555" + (2000000 + Interlocked.Increment(ref _lastNumber));
 
     [Fact]
-    public async Task Job13_place_and_follow_outbound_phone_calls()
+    public async Task Place_and_follow_outbound_phone_calls()
     {
         var agent = await _client.CreateAgentAsync(new AgentSpecInput { Name = "Clinic caller", OpeningLine = "Hi, this is the clinic." });
         var to = Phone();
@@ -51,7 +51,7 @@ public sealed class CallJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job14_keep_the_do_not_call_list()
+    public async Task Keep_the_do_not_call_list()
     {
         var agent = await _client.CreateAgentAsync(new AgentSpecInput { Name = "Reminder caller" });
         var to = Phone();
@@ -68,7 +68,7 @@ public sealed class CallJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job15_fill_call_journeys()
+    public async Task Fill_call_journeys()
     {
         var journey = Assert.Single(await _client.Calls.ListJourneysAsync());
         var before = (await _client.Calls.GetJourneyAsync(journey.Id)).Summary!;

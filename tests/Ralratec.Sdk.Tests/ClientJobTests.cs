@@ -3,7 +3,7 @@ using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
 
-/// <summary>Jobs 1, 9, 10 and 16 against the stand-in: wiring, raw requests, failures and videos.</summary>
+/// <summary>The client against the stand-in: wiring, raw requests, failures and videos.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class ClientJobTests(StandInServer server)
 {
@@ -53,7 +53,7 @@ public sealed class ClientJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job9_send_a_raw_request()
+    public async Task Send_a_raw_request()
     {
         using var response = await server.Client().SendAsync(new RalratecRequest(HttpMethod.Get, "/whoami") { SubOrgId = "sub-raw" });
 
@@ -64,7 +64,7 @@ public sealed class ClientJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job10_failures_arrive_as_api_exceptions()
+    public async Task Failures_arrive_as_api_exceptions()
     {
         IRalratecClient client = server.Client();
 
@@ -82,7 +82,7 @@ public sealed class ClientJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job16_register_a_video()
+    public async Task Register_a_video()
     {
         IRalratecClient client = server.Client();
 

@@ -3,7 +3,7 @@ using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
 
-/// <summary>Jobs 8 and 11: the usage report and the session and learner reports, on a stand-in of their own.</summary>
+/// <summary>The usage report and the session and learner reports, on a stand-in of their own.</summary>
 public sealed class ReportJobTests : IAsyncLifetime
 {
     private StandInServer _server = null!;
@@ -32,7 +32,7 @@ public sealed class ReportJobTests : IAsyncLifetime
     public Task DisposeAsync() => _server.DisposeAsync();
 
     [Fact]
-    public async Task Job8_read_the_usage_report()
+    public async Task Read_the_usage_report()
     {
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
         var call = await _client.Calls.CreateAsync(new RalratecCallRequest(_agent.Id, "+15553000001", new RalratecCallConsent("existing_customer", DateTimeOffset.UtcNow, "crm")));
@@ -56,7 +56,7 @@ public sealed class ReportJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job11_read_and_export_reports()
+    public async Task Read_and_export_reports()
     {
         var first = _sessions[0];
 

@@ -3,7 +3,7 @@ using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
 
-/// <summary>Jobs 2–4: sessions, streamed replies and placements, and the rules they rest on.</summary>
+/// <summary>Sessions, streamed replies and placements, and the rules they rest on.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class SessionJobTests(StandInServer server)
 {
@@ -19,14 +19,14 @@ public sealed class SessionJobTests(StandInServer server)
     });
 
     [Fact]
-    public async Task Job2_talk_to_an_agent_in_a_session()
+    public async Task Talk_to_an_agent_in_a_session()
     {
         var agent = await CoachAsync("coach-talk");
         var context = PracticeContext.Create(session: 2, values: new Dictionary<string, object?> { ["topic"] = "pricing" });
         var request = new StartSessionRequest(agent.Id, "voice", new EndUser("u-2"), Context: context);
 
-        var started = await _client.StartSessionAsync(request, "start-job2");
-        var replayed = await _client.StartSessionAsync(request, "start-job2");
+        var started = await _client.StartSessionAsync(request, "start-session");
+        var replayed = await _client.StartSessionAsync(request, "start-session");
         var byPlacement = await _client.StartSessionAsync(StartSessionRequest.ForPlacement("coach-talk", "chat", new EndUser("u-3")));
         var reply = await _client.SendMessageAsync(started.SessionId, "u-2", "Our budget is fixed");
         var details = await _client.GetSessionAsync(started.SessionId, "u-2");
@@ -66,7 +66,7 @@ public sealed class SessionJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job3_stream_an_agents_reply()
+    public async Task Stream_an_agents_reply()
     {
         var agent = await CoachAsync("coach-stream");
         var started = await _client.StartSessionAsync(new StartSessionRequest(agent.Id, "chat", new EndUser("s-1")));
@@ -91,7 +91,7 @@ public sealed class SessionJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job4_look_up_a_placement()
+    public async Task Look_up_a_placement()
     {
         var agent = await CoachAsync("coach-web");
 

@@ -5,7 +5,7 @@ using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
 
-/// <summary>Job 12: receive webhooks, and the signature rules they rest on.</summary>
+/// <summary>Receiving webhooks, and the signature rules they rest on.</summary>
 public sealed class WebhookJobTests
 {
     private const string Secret = "whsec";
@@ -23,7 +23,7 @@ public sealed class WebhookJobTests
     }
 
     [Fact]
-    public void Job12_receive_webhooks()
+    public void Receive_webhooks()
     {
         var received = WhatsAppMessageReceived.Read(Deliver("whatsapp.message.received", new
         {

@@ -34,7 +34,7 @@ internal static class WhatsAppTesting
         (await client.Videos.CreateAsync(new RalratecVideoUpload("Tour", "tour.mp4", "video/mp4", 2048))).Video;
 }
 
-/// <summary>Jobs 17–26: the WhatsApp surface, through <c>RalratecClient.Create</c> against the stand-in.</summary>
+/// <summary>The WhatsApp surface, through <c>RalratecClient.Create</c> against the stand-in.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class WhatsAppJobTests(StandInServer server)
 {
@@ -45,7 +45,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
     private static WhatsAppRecipient Someone() => WhatsAppTesting.Someone();
 
     [Fact]
-    public Task Job17_list_whatsapp_numbers() => WhatsAppTesting.OwnAsync(
+    public Task List_whatsapp_numbers() => WhatsAppTesting.OwnAsync(
         new[] { "--Ralratec:WhatsApp:NumberId=wa_line_9", "--Ralratec:WhatsApp:Phone=+15550100009", "--Ralratec:WhatsApp:Name=Support" },
         async own =>
         {
@@ -61,7 +61,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
         });
 
     [Fact]
-    public async Task Job18_send_whatsapp_messages()
+    public async Task Send_whatsapp_messages()
     {
         var to = Someone();
         var media = await WhatsApp.UploadMediaAsync(new MemoryStream(new byte[] { 1, 2, 3 }), "map.png", "image/png");
@@ -93,11 +93,11 @@ public sealed class WhatsAppJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job19_send_templates_in_bulk()
+    public async Task Send_templates_in_bulk()
     {
         var template = WhatsAppTemplateMessage.WithBody("weekly_digest", "en", "Ada");
         var items = Enumerable.Range(1, 4).Select(i => new WhatsAppBulkTemplate("b" + i, Someone(), template)).ToList();
-        var options = new WhatsAppBulkOptions { Concurrency = 2, KeyPrefix = "job19-" + WhatsAppTesting.Tag() };
+        var options = new WhatsAppBulkOptions { Concurrency = 2, KeyPrefix = "bulk-" + WhatsAppTesting.Tag() };
 
         var fromList = await WhatsApp.SendTemplatesAsync(Number, items.Take(2), options).ToListAsync();
         var fromStream = await WhatsApp.SendTemplatesAsync(Number, items.Skip(2).ToAsyncEnumerable(), options).ToListAsync();
@@ -115,7 +115,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job20_handle_whatsapp_media()
+    public async Task Handle_whatsapp_media()
     {
         var bytes = Encoding.UTF8.GetBytes("%PDF-1.4 invoice");
         var media = await WhatsApp.UploadMediaAsync(new MemoryStream(bytes), "invoice.pdf", "application/pdf");
@@ -133,7 +133,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job21_manage_whatsapp_templates()
+    public async Task Manage_whatsapp_templates()
     {
         var name = "receipt_" + WhatsAppTesting.Tag();
         var imageHandle = await WhatsApp.UploadTemplateSampleAsync(Number, "image", new MemoryStream(new byte[] { 9 }), "logo.png", "image/png");
@@ -170,7 +170,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job22_run_whatsapp_sequences()
+    public async Task Run_whatsapp_sequences()
     {
         var draft = new WhatsAppSequenceDefinition
         {
@@ -210,7 +210,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job23_work_whatsapp_conversations()
+    public async Task Work_whatsapp_conversations()
     {
         var person = Someone();
         var tag = WhatsAppTesting.Tag();
@@ -242,7 +242,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Job24_record_consent_and_erase_a_person()
+    public async Task Record_consent_and_erase_a_person()
     {
         var person = Someone();
         var sent = await WhatsApp.SendTextAsync(Number, person, "Your code is 1234");
@@ -268,7 +268,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
     }
 
     [Fact]
-    public Task Job25_follow_whatsapp_billing() => WhatsAppTesting.OwnAsync(
+    public Task Follow_whatsapp_billing() => WhatsAppTesting.OwnAsync(
         new[] { "--Ralratec:WhatsApp:BalanceMicro=1000000", "--Ralratec:WhatsApp:FeeMicro=2500" },
         async own =>
         {
@@ -307,7 +307,7 @@ public sealed class WhatsAppJobTests(StandInServer server)
         });
 
     [Fact]
-    public async Task Job26_whatsapp_business_calling()
+    public async Task Whatsapp_business_calling()
     {
         var to = Someone().To!;
         var ask = new WhatsAppCallPermissionRequest { Text = "May we call you?", IdempotencyKey = WhatsAppTesting.Tag() };
