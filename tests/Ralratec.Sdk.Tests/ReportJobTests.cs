@@ -15,14 +15,14 @@ public sealed class ReportJobTests : IAsyncLifetime
     {
         _server = await StandInServer.StartAsync();
         _client = _server.Client();
-        var agent = _agent = await _client.CreateAgentAsync(new AgentSpecInput
+        _agent = await _client.CreateAgentAsync(new AgentSpecInput
         {
             Name = "Tutor",
             Experience = new AgentExperience(new[] { "chat", "voice" }),
         });
         foreach (var (learner, mode) in new[] { ("amy", "chat"), ("bob", "voice"), ("amy", "chat") })
         {
-            var started = await _client.StartSessionAsync(new StartSessionRequest(agent.Id, mode, new EndUser(learner)));
+            var started = await _client.StartSessionAsync(new StartSessionRequest(_agent.Id, mode, new EndUser(learner)));
             await _client.SendMessageAsync(started.SessionId, learner, "Question from " + learner);
             await _client.EndSessionAsync(started.SessionId, learner);
             _sessions.Add(started.SessionId);

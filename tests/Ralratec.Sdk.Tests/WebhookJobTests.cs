@@ -48,7 +48,7 @@ public sealed class WebhookJobTests
         Assert.Equal(("approved", true), (permission.Status, permission.Permanent));
         Assert.Equal(("run_1", 2, 80, true), (run.Id, run.Version, run.Score, run.Passed));
         Assert.Throws<ArgumentException>(() => WhatsAppCallEvent.Read(Deliver("whatsapp.message.received", new { })));
-        Assert.Throws<ArgumentException>(() => WhatsAppSequenceRun.Read(Deliver("whatsapp.call.ended", new { })));
+        Assert.Throws<ArgumentException>(() => WhatsAppSequenceRun.Read(Deliver(WhatsAppCallEvent.EndedType, new { })));
         Assert.Throws<InvalidOperationException>(() => RalratecWebhooks.Parse(Secret, "t=1,v1=00", "{}"));
     }
 
