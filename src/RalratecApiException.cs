@@ -90,7 +90,7 @@ public class RalratecApiException : Exception
         // Default when the body gives no string code, e.g. 503 gives "HTTP_503".
         string code = "HTTP_" + status;
         // Falls back to a generic message when the response has no reason phrase.
-        string message = string.IsNullOrEmpty(response.ReasonPhrase) ? $"Ralratec returned HTTP {status}." : response.ReasonPhrase!;
+        string message = string.IsNullOrEmpty(response.ReasonPhrase) ? $"Ralratec returned HTTP {status}." : response.ReasonPhrase;
 
         if (!string.IsNullOrWhiteSpace(body))
         {

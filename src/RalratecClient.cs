@@ -191,8 +191,7 @@ public sealed class RalratecClient : IRalratecClient
                 throw await RalratecApiException.FromResponseAsync(response, cancellationToken).ConfigureAwait(false);
             }
 
-            var body = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-            using (body)
+            using (var body = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
             {
                 await foreach (var evt in SseReader.ReadAsync(body, cancellationToken).ConfigureAwait(false))
                 {

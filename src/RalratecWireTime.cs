@@ -16,8 +16,7 @@ internal static class RalratecWireTime
     {
         // Converting to UTC first keeps the literal 'Z' true; otherwise a +02:00 value would print
         // its local clock time marked as UTC.
-        var universal = value.ToUniversalTime();
-        return universal.ToString(Format, CultureInfo.InvariantCulture);
+        return value.ToUniversalTime().ToString(Format, CultureInfo.InvariantCulture);
     }
 }
 

@@ -65,7 +65,7 @@ public sealed record WhatsAppTemplateHeader
     /// uses.</summary>
     internal object ToBody() => Format switch
     {
-        "TEXT" => Example is null ? new { Format, Text } : (object)new { Format, Text, Example },
+        "TEXT" => Example is null ? new { Format, Text } : new { Format, Text, Example },
         "LOCATION" => new { Format },
         _ => new { Format, Handle },
     };
