@@ -9,7 +9,7 @@ namespace Ralratec.Sdk.Models;
 /// </summary>
 /// <param name="ConversationId">The conversation the row belongs to.</param>
 /// <param name="NumberId">The number the conversation is on.</param>
-/// <param name="Phone">The contact's phone number, e-164.</param>
+/// <param name="Phone">The contact's phone number, E.164.</param>
 /// <param name="UserId">The user the permission belongs to (empty for a phone-only contact).</param>
 /// <param name="EndUserRef">The client's reference for the contact.</param>
 /// <param name="Status">`approved`, `denied` or `pending`.</param>
@@ -60,8 +60,8 @@ public sealed record WhatsAppCallPermissionUpdated(
 /// <param name="NumberId">The number the call comes in on.</param>
 /// <param name="ConversationId">The call's own conversation.</param>
 /// <param name="Direction">`user_initiated` or `business_initiated`.</param>
-/// <param name="From">The caller's phone number, e-164.</param>
-/// <param name="To">The called number, e-164 (the business number on a user-initiated call).</param>
+/// <param name="From">The caller's phone number, E.164.</param>
+/// <param name="To">The called number, E.164 (the business number on a user-initiated call).</param>
 /// <param name="AgentId">Who picked up (empty while Ringing).</param>
 /// <param name="AgentName">The name shown for that agent.</param>
 /// <param name="StartedBy">`BUSINESS`, `USER` or `AGENT`.</param>
