@@ -50,7 +50,7 @@ public static class RalratecReports
         this IRalratecClient client, ReportQuery query = null, CancellationToken cancellationToken = default) =>
         JsonAsync(client, new RalratecRequest(HttpMethod.Get, "reports/sessions" + Query(query)), cancellationToken);
 
-    /// <summary>Stream the CSV export of API-key-allowed end-user sessions.</summary>
+    /// <summary>Download the CSV export of API-key-allowed end-user sessions.</summary>
     public static Task<RalratecFile> ExportReportSessionsCsvAsync(
         this IRalratecClient client, ReportQuery query = null, CancellationToken cancellationToken = default) =>
         FileAsync(client, new RalratecRequest(HttpMethod.Get, "reports/sessions" + Query(query, "csv"))
@@ -63,7 +63,7 @@ public static class RalratecReports
         this IRalratecClient client, ReportQuery query = null, CancellationToken cancellationToken = default) =>
         JsonAsync(client, new RalratecRequest(HttpMethod.Get, "reports/learners" + Query(query)), cancellationToken);
 
-    /// <summary>Stream the CSV export of API-key-allowed enrolled learners.</summary>
+    /// <summary>Download the CSV export of API-key-allowed enrolled learners.</summary>
     public static Task<RalratecFile> ExportReportLearnersCsvAsync(
         this IRalratecClient client, ReportQuery query = null, CancellationToken cancellationToken = default) =>
         FileAsync(client, new RalratecRequest(HttpMethod.Get, "reports/learners" + Query(query, "csv"))

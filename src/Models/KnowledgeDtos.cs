@@ -34,5 +34,5 @@ public sealed record KnowledgeDocument(
     public bool IsReady => string.Equals(Status, "ready", StringComparison.Ordinal);
 }
 
-/// <summary>The chosen avatar for a phone number. <c>Background</c> is a flat color ("#RRGGBB") or a gradient (three hex stops with an angle). <c>Framing</c> is "portrait" (default) or "full-body".</summary>
+/// <summary>The chosen avatar for a placement. <c>Background</c> is a flat color ("#RRGGBB") or a gradient (three hex stops with an angle). <c>Framing</c> is "portrait" (default) or "full-body".</summary>
 public sealed record PlacementAvatar(string Id, string? Type = null, string? PreviewUrl = null, string? Background = null, string? Framing = null);

@@ -21,7 +21,7 @@ public sealed record UsageQuery(
 /// <param name="ByMode">Minutes per mode key.</param>
 /// <param name="Estimate">Priced estimate, if any.</param>
 /// <param name="AiGenerations">AI generations, if reported.</param>
-/// <param name="PhoneCalls">Individual phone calls, if any.</param>
+/// <param name="PhoneCalls">Phone-call usage, if any.</param>
 public sealed record UsageRow(
     string Key,
     string Mode,
@@ -41,7 +41,7 @@ public sealed record UsageRow(
 /// <param name="Minutes">Total minutes.</param>
 /// <param name="ByMode">Minutes per mode key.</param>
 /// <param name="AiGenerations">Total AI generations, if reported.</param>
-/// <param name="PhoneCalls">Individual phone-call totals, if any.</param>
+/// <param name="PhoneCalls">Phone-call usage totals, if any.</param>
 public sealed record UsageTotals(
     long Sessions,
     double Minutes,

@@ -41,8 +41,8 @@ public sealed record UsageEstimate(
 }
 
 /// <summary>
-/// Same shape as UsageModeEstimate but a separate type, so a change to one does not carry over to
-/// the other.
+/// Priced like UsageModeEstimate, but by the count of generations rather than minutes, and
+/// Rate may be null.
 /// </summary>
 public sealed record UsageAiGenerationEstimate(
     [property: JsonPropertyName("count")] long Count,

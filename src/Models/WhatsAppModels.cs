@@ -16,7 +16,7 @@ public sealed record WhatsAppSendOptions
     public int? TtlSeconds { get; init; }
 
     /// <summary>
-    /// Whether a marketing opt-in should be recorded before sending.
+    /// A marketing opt-in to record before sending.
     /// </summary>
     public WhatsAppOptIn? OptIn { get; init; }
 
