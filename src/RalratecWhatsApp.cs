@@ -143,7 +143,7 @@ public sealed partial class RalratecWhatsApp
         // "spring:42". It is identical on every pass of the retry loop and on a rerun of the same
         // items with the same prefix, so the server can recognise a repeat instead of sending
         // again. ClientRef falls back to the Id when the item has none.
-        var send = new WhatsAppSendOptions
+        var sendOptions = new WhatsAppSendOptions
         {
             IdempotencyKey = o.KeyPrefix + ":" + item.Id,
             ClientRef = item.ClientRef ?? item.Id,
@@ -173,10 +173,10 @@ public sealed partial class RalratecWhatsApp
             // in the last one.
             try
             {
-                // send carries an explicit IdempotencyKey, so SendAsync does not generate a fresh
-                // one, and every pass of this loop reuses the same key.
+                // sendOptions carries an explicit IdempotencyKey, so SendAsync does not generate a
+                // fresh one, and every pass of this loop reuses the same key.
                 WhatsAppSendResult result = await SendTemplateAsync(
-                    numberId, item.Recipient, item.Template, send, ct).ConfigureAwait(false);
+                    numberId, item.Recipient, item.Template, sendOptions, ct).ConfigureAwait(false);
                 return new WhatsAppBulkOutcome(item, result, null, false);
             }
             catch (RalratecApiException exception) when (RalratecErrors.BulkStopCodes.Contains(exception.Code))
@@ -679,7 +679,7 @@ public sealed partial class RalratecWhatsApp
         WhatsAppRecipient recipient, WhatsAppSequenceRunOptions? options = null, CancellationToken cancellationToken = default)
     {
         // Throws unless exactly one of To and UserId is non-empty, before the body is built.
-        Person(recipient);
+        ValidRecipient(recipient);
         var body = new Dictionary<string, object?> { ["numberId"] = Required(numberId, nameof(numberId)), ["to"] = recipient.To,
             ["userId"] = recipient.UserId, ["variables"] = options?.Variables, ["clientRef"] = options?.ClientRef,
             ["endUserRef"] = options?.EndUserRef, ["optIn"] = options?.OptIn };
@@ -782,9 +782,9 @@ public sealed partial class RalratecWhatsApp
             new RalratecRequest(HttpMethod.Post, "whatsapp/conversations/search" + Query(
                 ("limit", limit?.ToString(CultureInfo.InvariantCulture)), ("cursor", cursor)))
             {
-                // Person validates and hands back the recipient, so the search body is the
-                // recipient exactly as given.
-                Content = Json(Person(recipient))
+                // ValidRecipient validates and hands back the recipient, so the search body is
+                // the recipient exactly as given.
+                Content = Json(ValidRecipient(recipient))
             }, cancellationToken);
 
     /// <summary>One conversation.</summary>
@@ -846,7 +846,7 @@ public sealed partial class RalratecWhatsApp
         NoBodyAsync(
             new RalratecRequest(HttpMethod.Post, "whatsapp/recipients/erase")
             {
-                Content = Json(Person(recipient))
+                Content = Json(ValidRecipient(recipient))
             }, cancellationToken);
 
     /// <summary>The account balance.</summary>
@@ -1125,7 +1125,7 @@ public sealed partial class RalratecWhatsApp
         CancellationToken ct)
     {
         // Throws before the body is built unless exactly one of To and UserId is non-empty.
-        Person(recipient);
+        ValidRecipient(recipient);
         // Copies the content keys and adds the common fields. The indexer assignments overwrite
         // any content key that has the same name as a common field.
         var body = new Dictionary<string, object?>(content)
@@ -1160,9 +1160,9 @@ public sealed partial class RalratecWhatsApp
     }
 
     /// <summary>
-    /// Returns the recipient so it can be validated inline, as in Json(Person(recipient)).
+    /// Returns the recipient so it can be validated inline, as in Json(ValidRecipient(recipient)).
     /// </summary>
-    private static WhatsAppRecipient Person(WhatsAppRecipient recipient)
+    private static WhatsAppRecipient ValidRecipient(WhatsAppRecipient recipient)
     {
         if (recipient is null)
         {
