@@ -16,7 +16,7 @@ namespace Ralratec.Sdk.Models;
 /// dashboard wants.
 /// </para>
 /// </summary>
-public sealed partial record ScorecardCriterion(
+public sealed record ScorecardCriterion(
     string? Key,
     string? Name,
     double? Score,
