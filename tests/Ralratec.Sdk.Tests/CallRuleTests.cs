@@ -3,7 +3,7 @@ using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
 
-/// <summary>The rules the call jobs rest on: argument checks, the requests the calls send, and reading results.</summary>
+/// <summary>The rules outbound calls rest on: argument checks, the requests the calls send, and reading results.</summary>
 public sealed class CallRuleTests
 {
     private const string AddResult = """{"added":1,"skipped":0,"results":[]}""";

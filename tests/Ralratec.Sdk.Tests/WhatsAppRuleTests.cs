@@ -4,7 +4,7 @@ using Ralratec.Sdk.Models;
 
 namespace Ralratec.Sdk.Tests;
 
-/// <summary>The rules the WhatsApp jobs rest on: the bulk run, request bodies, the recipient rule and the page loops.</summary>
+/// <summary>The rules WhatsApp messaging rests on: the bulk run, request bodies, the recipient rule and the page loops.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class WhatsAppRuleTests(StandInServer server)
 {

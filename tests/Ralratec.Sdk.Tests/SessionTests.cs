@@ -5,7 +5,7 @@ namespace Ralratec.Sdk.Tests;
 
 /// <summary>Sessions, streamed replies and placements, and the rules they rest on.</summary>
 [Collection(StandInCollection.Name)]
-public sealed class SessionJobTests(StandInServer server)
+public sealed class SessionTests(StandInServer server)
 {
     private readonly IRalratecClient _client = server.Client();
 

@@ -6,7 +6,7 @@ using Ralratec.Sdk.Models;
 namespace Ralratec.Sdk.Tests;
 
 /// <summary>Receiving webhooks, and the signature rules they rest on.</summary>
-public sealed class WebhookJobTests
+public sealed class WebhookTests
 {
     private const string Secret = "whsec";
 

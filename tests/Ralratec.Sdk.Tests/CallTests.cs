@@ -5,7 +5,7 @@ namespace Ralratec.Sdk.Tests;
 
 /// <summary>Outbound phone calls, the do-not-call list and call journeys, against the stand-in.</summary>
 [Collection(StandInCollection.Name)]
-public sealed class CallJobTests(StandInServer server)
+public sealed class CallTests(StandInServer server)
 {
     private static readonly RalratecCallConsent Consent = new("existing_customer", DateTimeOffset.UtcNow, "crm");
 

@@ -4,7 +4,7 @@ using Ralratec.Sdk.Models;
 namespace Ralratec.Sdk.Tests;
 
 /// <summary>The usage report and the session and learner reports, on a stand-in of their own.</summary>
-public sealed class ReportJobTests : IAsyncLifetime
+public sealed class ReportTests : IAsyncLifetime
 {
     private StandInServer _server = null!;
     private IRalratecClient _client = null!;

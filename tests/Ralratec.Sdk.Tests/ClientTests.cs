@@ -5,7 +5,7 @@ namespace Ralratec.Sdk.Tests;
 
 /// <summary>The client against the stand-in: wiring, raw requests, failures and videos.</summary>
 [Collection(StandInCollection.Name)]
-public sealed class ClientJobTests(StandInServer server)
+public sealed class ClientTests(StandInServer server)
 {
     [Fact]
     public async Task A_client_reports_who_it_acts_for()

@@ -36,7 +36,7 @@ internal static class WhatsAppTesting
 
 /// <summary>The WhatsApp surface, through <c>RalratecClient.Create</c> against the stand-in.</summary>
 [Collection(StandInCollection.Name)]
-public sealed class WhatsAppJobTests(StandInServer server)
+public sealed class WhatsAppTests(StandInServer server)
 {
     private const string Number = WhatsAppTesting.Number;
     private readonly IRalratecClient _client = server.Client();
