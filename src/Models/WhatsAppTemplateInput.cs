@@ -81,7 +81,7 @@ public sealed record WhatsAppTemplateInput
         ["header"] = RichHeader?.ToBody() ?? (!string.IsNullOrEmpty(Header) ? Header : null),
         ["body"] = Body,
         ["footer"] = Footer,
-        ["examples"] = NamedVariables ? NamedExamples ?? new Dictionary<string, string>() : Examples ?? (object)Array.Empty<string>(),
+        ["examples"] = NamedVariables ? NamedExamples ?? new Dictionary<string, string>() : Examples ?? Array.Empty<string>(),
         ["buttons"] = Buttons?.Select(b => b.ToBody()).ToArray(),
     }
         .Concat(edit ? Enumerable.Empty<KeyValuePair<string, object?>>() : new Dictionary<string, object?>
