@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace Ralratec.Sdk.Models;
 
-/// <summary>Body of a session start request.</summary>
+/// <summary>Body of a test-session start request.</summary>
 public sealed record TestSessionRequest(
     [property: JsonPropertyName("mode")] string Mode,
     [property: JsonPropertyName("endUser")] EndUser? EndUser = null,

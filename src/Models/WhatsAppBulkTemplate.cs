@@ -28,7 +28,7 @@ namespace Ralratec.Sdk.Models
         [JsonPropertyName("end_user_ref"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string? EndUserRef { get; init; }
 
-        /// <summary>Applies per item within the job, omitted from the wire when null.</summary>
+        /// <summary>Maximum number of seconds this item's message may stay queued, omitted from the wire when null.</summary>
         [JsonPropertyName("ttl_seconds"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public int? TtlSeconds { get; init; }
 

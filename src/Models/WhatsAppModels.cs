@@ -5,7 +5,7 @@ using System.Linq;
 namespace Ralratec.Sdk.Models;
 
 /// <summary>
-/// Per-call options for sending a WhatsApp template.
+/// Per-call options for sending a WhatsApp message.
 /// </summary>
 public sealed record WhatsAppSendOptions
 {
@@ -127,7 +127,7 @@ public sealed record WhatsAppTemplateMessage(string Name, string Language)
 }
 
 /// <summary>
-/// The platform's acknowledgement of a template send.
+/// The platform's acknowledgement of a message send.
 /// </summary>
 public sealed record WhatsAppSendResult(
     string Id,
