@@ -9,7 +9,7 @@ using Ralratec.Sdk.Models;
 namespace Ralratec.Sdk;
 
 /// <summary>
-/// The Ralratec client. Every surface is a flat method. Non-2xx responses throw <see cref="RalratecApiException"/>;
+/// The Ralratec client. Non-2xx responses throw <see cref="RalratecApiException"/>;
 /// nothing fails silently.
 /// </summary>
 public sealed class RalratecClient : IRalratecClient
@@ -533,8 +533,6 @@ public sealed class RalratecClient : IRalratecClient
         // to receive the response headers; the total timeout spans every attempt. The response body
         // is NOT bounded here.
         message.Options.Set(RalratecRetryHandler.AttemptTimeoutOption, AttemptTimeout(request));
-        // The total timeout spans every attempt, while the attempt timeout above covers each
-        // attempt separately.
         message.Options.Set(RalratecRetryHandler.TotalTimeoutOption, _options.TotalTimeout);
 
         try
