@@ -238,7 +238,7 @@ public sealed partial class RalratecWhatsApp
             (query ?? new WhatsAppConversationQuery()) with { Cursor = cursor }, cancellationToken),
             cancellationToken);
 
-    /// <summary>Messages of a conversation with cursor pagination.</summary>
+    /// <summary>All messages of a conversation, following the pages.</summary>
     public IAsyncEnumerable<WhatsAppMessage> ListAllMessagesAsync(
         string conversationId,
         int? pageSize = null,
@@ -636,7 +636,7 @@ public sealed partial class RalratecWhatsApp
     /// <summary>Creates a draft.</summary>
     /// <example>
     /// <code>
-    /// WhatsAppSequence sequence = await client.WhatsApp.CreateSequenceAsync("Build main",
+    /// WhatsAppSequence sequence = await client.WhatsApp.CreateSequenceAsync("Onboarding",
     ///     new WhatsAppSequenceDefinition
     ///     {
     ///         Start = new WhatsAppSequenceStart("welcome", "en"),
