@@ -117,7 +117,7 @@ public sealed record Scorecard(
 
     /// <summary>
     /// Coverage rollup, populated alongside <see cref="ReasonCode"/> = low_coverage.
-    /// Null on '"complete"' summaries and on low-coverage rows that predate
+    /// Null on "complete" summaries and on low-coverage rows that predate
     /// the persistence patch.
     /// </summary>
     public ScorecardCoverage? Coverage { get; init; }

@@ -17,13 +17,13 @@ public sealed record WhatsAppRecipient
     public string? UserId { get; init; }
 
     /// <summary>Creates a recipient addressed by phone number.</summary>
-    /// <param name="to">The to.</param>
-    /// <returns>The result.</returns>
+    /// <param name="to">The phone number.</param>
+    /// <returns>The recipient.</returns>
     public static WhatsAppRecipient Phone(string to) => new() { To = to };
 
     /// <summary>Creates a recipient addressed by user id.</summary>
     /// <param name="userId">The user id.</param>
-    /// <returns>The result.</returns>
+    /// <returns>The recipient.</returns>
     public static WhatsAppRecipient User(string userId) => new() { UserId = userId };
 }
 
