@@ -111,11 +111,11 @@ public sealed record WhatsAppTemplateMessage(string Name, string Language)
 
     /// <summary>A URL button: the suffix appended to the button's base URL is a text parameter.</summary>
     public WhatsAppTemplateMessage WithUrlButton(int index, string suffix)
-        => With(new { type = "button", sub_type = "url", index = index, parameters = new object[] { new { type = "text", text = suffix } } });
+        => With(new { type = "button", sub_type = "url", index, parameters = new object[] { new { type = "text", text = suffix } } });
 
     /// <summary>A copy-code button.</summary>
     public WhatsAppTemplateMessage WithCopyCode(int index, string code)
-        => With(new { type = "button", sub_type = "copy_code", index = index, parameters = new object[] { new { type = "coupon_code", coupon_code = code } } });
+        => With(new { type = "button", sub_type = "copy_code", index, parameters = new object[] { new { type = "coupon_code", coupon_code = code } } });
 
     /// <summary>
     /// Returns a new record rather than changing this one: earlier instances keep their own
