@@ -180,7 +180,7 @@ public static class MediaRoutes
         _ => Path.GetExtension(fileName).TrimStart('.').ToLowerInvariant() is { Length: > 0 } ext ? ext : "unknown",
     };
 
-    /// <summary>Reads the upload to its end and counts it; the stand-in keeps no avatar bytes.</summary>
+    /// <summary>Reads the upload to its end and counts it; the stand-in keeps none of its bytes.</summary>
     private static Task<long> Drain(IFormFile file) => Drain(file.OpenReadStream());
 
     private static async Task<long> Drain(Stream stream)

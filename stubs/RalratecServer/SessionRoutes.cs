@@ -54,13 +54,13 @@ public static class SessionRoutes
 
         api.MapPost("sessions/{id}/messages", async (Store store, string id, HttpRequest request) =>
         {
-            var (session, turn) = Talk(store, id, request, await request.BodyAsync());
-            return new { reply = new { messageId = turn.Id, text = turn.Text }, sessionEnded = session.EndedAt is not null };
+            var (session, reply) = Talk(store, id, request, await request.BodyAsync());
+            return new { reply = new { messageId = reply.Id, text = reply.Text }, sessionEnded = session.EndedAt is not null };
         });
 
         api.MapPost("sessions/{id}/messages/stream", async (Store store, string id, HttpContext ctx) =>
         {
-            var (session, turn) = Talk(store, id, ctx.Request, await ctx.Request.BodyAsync());
+            var (session, reply) = Talk(store, id, ctx.Request, await ctx.Request.BodyAsync());
             ctx.Response.ContentType = "text/event-stream";
             async Task Send(string name, object data)
             {
@@ -69,13 +69,13 @@ public static class SessionRoutes
             }
 
             await Send("progress", new { phase = "thinking" });
-            var words = turn.Text.Split(' ');
+            var words = reply.Text.Split(' ');
             for (var i = 0; i < words.Length; i++)
             {
                 await Send("delta", new { text = (i == 0 ? "" : " ") + words[i] });
             }
 
-            await Send("done", new { messageId = turn.Id, text = turn.Text, sessionEnded = session.EndedAt is not null });
+            await Send("done", new { messageId = reply.Id, text = reply.Text, sessionEnded = session.EndedAt is not null });
         });
 
         api.MapGet("sessions/{id}/scorecard", (Store store, string id, HttpRequest request) => Score(store.SessionOf(id, request)));

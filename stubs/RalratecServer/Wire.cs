@@ -85,11 +85,11 @@ public static class Wire
         id is not null && all.TryGetValue(id, out var found) ? found : throw ApiError.NotFound(what + " " + id);
 
     /// <summary>One page of <paramref name="all"/>; the cursor is the offset of the next page, null after the last.</summary>
-    public static (List<T> Items, string? NextCursor) Page<T>(IEnumerable<T> all, int? limit, string? cursor, int defaultLimit = 50)
+    public static (List<T> Items, string? NextCursor) Page<T>(IEnumerable<T> all, int? limit, string? cursor)
     {
         var list = all.ToList();
         var from = int.TryParse(cursor, out var offset) && offset > 0 ? offset : 0;
-        var size = Math.Clamp(limit ?? defaultLimit, 1, 1000);
+        var size = Math.Clamp(limit ?? 50, 1, 1000);
         var items = list.Skip(from).Take(size).ToList();
         return (items, from + size < list.Count ? (from + size).ToString(CultureInfo.InvariantCulture) : null);
     }
