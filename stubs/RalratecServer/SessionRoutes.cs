@@ -201,7 +201,7 @@ public static class SessionRoutes
             silent ? "The user said nothing to score." : null,
             DateTimeOffset.UtcNow,
             silent ? "low_coverage" : null,
-            new { coveredWeight = (double)met, totalWeight = (double)total, percent = overall, required = passMark },
+            new { coveredWeight = met, totalWeight = total, percent = overall, required = passMark },
             silent ? null : string.Join("\n", session.Transcript.Select(t => t.Role + ": " + t.Text)));
     }
 }
